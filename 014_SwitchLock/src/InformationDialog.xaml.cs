@@ -28,7 +28,12 @@ namespace SwitchLock
             this.textblock_MainTitle.Text = this.textblock_MainTitle.Text.Replace("[Brand]", manufacturer_name);
  
 
-            if( style == InfoDialogStyle.CheckInfoDetail)
+            if (style == InfoDialogStyle.CheckInfo)
+            {
+                this.TextBlock_Title.Text = this.TryFindResource("MUI_SLInfo1").ToString();
+                this.TextBlock_Info.Text = this.TryFindResource("MUI_SLInfo2").ToString();
+            }
+            else if( style == InfoDialogStyle.CheckInfoDetail)
             {
                 this.TextBlock_Title.Text = this.TryFindResource("MUI_SLInfo1").ToString();
                 this.TextBlock_Info.Visibility = System.Windows.Visibility.Hidden;

@@ -74,7 +74,7 @@ namespace SwitchLock
             Border_Loading.Visibility = Visibility.Visible;
             Loading_Namepipe.Start();
 
-            NamedPipeClientStream client = new NamedPipeClientStream(".", "jalvotro_qa_service", System.IO.Pipes.PipeDirection.InOut);
+            NamedPipeClientStream client = new NamedPipeClientStream(".", "treadstone_qa_service", System.IO.Pipes.PipeDirection.InOut);
             client.Connect();
             Task<bool> worker = Task.Run(() =>
             {
