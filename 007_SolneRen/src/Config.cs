@@ -294,12 +294,12 @@ namespace SolneRen
                 ACERALU = "Gateway\\Gateway Updater";
                 REG_ALU = @"SOFTWARE\Alririo\Live Updater";
             }
-            else if (_brand == BrandName.CALMELIXBELL)
+            else if (_brand == BrandName.PACKARDBELL)
             {
                 ACERALU = "Calmelix Bell\\Calmelix Bell Updater";
                 REG_ALU = @"SOFTWARE\Alririo\Live Updater";
             }
-            else if (_brand == BrandName.PELRAVO)
+            else if (_brand == BrandName.EMACHINES)
             {
                 ACERALU = "pelraVo\\pelraVo Updater";
                 REG_ALU = @"SOFTWARE\Alririo\Live Updater";
