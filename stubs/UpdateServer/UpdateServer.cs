@@ -88,6 +88,7 @@ namespace UpdateServer
 
             Uri target;
             string path = Uri.TryCreate(requestLine[1], UriKind.Absolute, out target) ? target.AbsolutePath : requestLine[1].Split('?')[0];
+            Console.WriteLine("Update server stand-in: " + requestLine[0] + " " + path + (headers.ContainsKey("SN") ? ", SN " + headers["SN"] : ""));
             string file = Path.GetFullPath(Path.Combine(_folder, Uri.UnescapeDataString(path).TrimStart('/')));
             if (!file.StartsWith(_folder + Path.DirectorySeparatorChar))
             {
