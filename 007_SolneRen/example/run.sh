@@ -5,8 +5,8 @@
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 port=${UPDATE_SERVER_PORT:-18642}
-dotnet build -nologo -v q -clp:ErrorsOnly "$here/SolneRenExample.csproj"
-dotnet build -nologo -v q -clp:ErrorsOnly "$here/../../stubs/UpdateServer/UpdateServer.csproj"
+dotnet build -nologo -v q "-clp:ErrorsOnly;NoSummary" "$here/SolneRenExample.csproj"
+dotnet build -nologo -v q "-clp:ErrorsOnly;NoSummary" "$here/../../stubs/UpdateServer/UpdateServer.csproj"
 
 data=$(mktemp -d)
 cp -r "$here/sample/." "$data"
