@@ -5,8 +5,9 @@
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 port=${UPDATE_SERVER_PORT:-18642}
-dotnet build -nologo -v q "-clp:ErrorsOnly;NoSummary" "$here/SolneRenExample.csproj"
-dotnet build -nologo -v q "-clp:ErrorsOnly;NoSummary" "$here/../../stubs/UpdateServer/UpdateServer.csproj"
+for project in "$here/SolneRenExample.csproj" "$here/../../stubs/UpdateServer/UpdateServer.csproj"; do
+    output=$(dotnet build -nologo -v q "$project" 2>&1) || { echo "$output"; exit 1; }
+done
 
 data=$(mktemp -d)
 cp -r "$here/sample/." "$data"
