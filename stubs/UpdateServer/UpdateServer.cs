@@ -85,10 +85,11 @@ namespace UpdateServer
                 int colon = head[i].IndexOf(':');
                 headers[head[i].Substring(0, colon).Trim()] = head[i].Substring(colon + 1).Trim();
             }
+            string Header(string name) => headers.TryGetValue(name, out string value) ? value : null;
 
             Uri target;
             string path = Uri.TryCreate(requestLine[1], UriKind.Absolute, out target) ? target.AbsolutePath : requestLine[1].Split('?')[0];
-            Console.WriteLine("Update server stand-in: " + requestLine[0] + " " + path + (headers.ContainsKey("SN") ? ", SN " + headers["SN"] : ""));
+            Console.WriteLine("Update server stand-in: " + requestLine[0] + " " + path + (Header("SN") != null ? ", SN " + Header("SN") : ""));
             string file = Path.GetFullPath(Path.Combine(_folder, Uri.UnescapeDataString(path).TrimStart('/')));
             if (!file.StartsWith(_folder + Path.DirectorySeparatorChar))
             {
@@ -98,12 +99,11 @@ namespace UpdateServer
 
             if (requestLine[0] == "POST")
             {
-                if (headers.ContainsKey("Expect"))
+                if (Header("Expect") != null)
                 {
                     Write(stream, Encoding.ASCII.GetBytes("HTTP/1.1 100 Continue\r\n\r\n"));
                 }
-                string length;
-                byte[] body = new byte[headers.TryGetValue("Content-Length", out length) ? int.Parse(length) : 0];
+                byte[] body = new byte[int.Parse(Header("Content-Length") ?? "0")];
                 for (int read = 0, count; read < body.Length; read += count)
                 {
                     count = stream.Read(body, read, body.Length - read);
@@ -116,7 +116,7 @@ namespace UpdateServer
                 File.WriteAllBytes(file, body);
                 Reply(stream, "0", null);
             }
-            else if (!AccessCodeValid(headers.ContainsKey("Alririo") ? headers["Alririo"] : null, headers.ContainsKey("SN") ? headers["SN"] : null))
+            else if (!AccessCodeValid(Header("Alririo"), Header("SN")))
             {
                 Reply(stream, "401", null);
             }
