@@ -157,7 +157,7 @@ namespace UpdateServer
         private static string ReadHead(Stream stream)
         {
             StringBuilder head = new StringBuilder();
-            while (!head.ToString().EndsWith("\r\n\r\n"))
+            while (head.Length < 4 || head.ToString(head.Length - 4, 4) != "\r\n\r\n")
             {
                 int b = stream.ReadByte();
                 if (b < 0)
