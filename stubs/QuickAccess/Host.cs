@@ -1,6 +1,7 @@
 // Stand-in for the Quick Access program (not part of this project): one window, titled "Quick Access ", that
 // loads the plug-ins from plugins\<Name>\<Name>.dll beside it, shows each one's name, controls, error text and
-// busy state, and hands every WM_APP-range message it receives to each plug-in.
+// busy state, a notification check box for each plug-in that can notify, and hands every WM_APP-range message it
+// receives to each plug-in. Its string table holds one plain English text for each key that the plug-ins ask for.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -104,6 +105,12 @@ namespace QuickAccess
             int result = plugin.Initialize(this, _slots.Count - 1);
             slot.Box.Header = plugin.PluginName;
             slot.Box.ToolTip = plugin.PluginDescription;
+            if (plugin.CanNotify)
+            {
+                CheckBox notify = new CheckBox { Content = "Notifications", IsChecked = plugin.NotificationEnabled };
+                notify.Click += (sender, e) => plugin.NotificationEnabled = notify.IsChecked == true;
+                panel.Children.Add(notify);
+            }
             Log.LogWrite(LogType.FileOnly, "AddPlugin", plugin.GetType().FullName + " initialized: " + result);
         }
 
@@ -142,8 +149,56 @@ namespace QuickAccess
 
         public Log Log { get; }
 
-        /// <summary>The host's string tables are not part of this project: the key stands for its text.</summary>
-        public string GetStringByKey(string key) => key;
+        private static readonly Dictionary<string, string> Strings = new Dictionary<string, string>
+        {
+            ["MUI_3G"] = "3G",
+            ["MUI_AlwaysOn"] = "Always on",
+            ["MUI_Auto"] = "Auto",
+            ["MUI_BlueLight_ComboBox"] = "Blue light reduction level:",
+            ["MUI_BlueLight_HighReduction"] = "High reduction",
+            ["MUI_BlueLight_Info"] = "Reduces the blue light that the screen gives off.",
+            ["MUI_BlueLight_LongHourMode"] = "Long-hour mode",
+            ["MUI_BlueLight_LowReduction"] = "Low reduction",
+            ["MUI_BlueLight_MediumReduction"] = "Medium reduction",
+            ["MUI_CameraControl"] = "Camera control",
+            ["MUI_CameraControl_FlipCamera"] = "Flip camera",
+            ["MUI_CameraControl_Info"] = "Rotates or flips the camera image with a shortcut key.",
+            ["MUI_CameraControl_Key"] = "Shortcut key",
+            ["MUI_CameraControl_RotateCamera"] = "Rotate camera",
+            ["MUI_CleanNow"] = "Dust cleaning",
+            ["MUI_CleanNow_Button"] = "Clean now",
+            ["MUI_CleanNow_Error"] = "Dust cleaning can't start now.",
+            ["MUI_CleanNow_Info"] = "Runs the fans to blow the dust out of the computer.",
+            ["MUI_FanTable"] = "Cool boost",
+            ["MUI_FanTable_Info"] = "Runs the fans at full speed to cool the computer.",
+            ["MUI_ManageSettings"] = "Manage settings",
+            ["MUI_MoreInfo"] = "More info",
+            ["MUI_NetworkSharing"] = "Network sharing",
+            ["MUI_NetworkSharing_Combobox"] = "Share the internet connection of:",
+            ["MUI_NetworkSharing_Info"] = "Shares this computer's internet connection over Wi-Fi.",
+            ["MUI_NetworkSharing_Internet_ErrofInfo"] = "No internet connection to share.",
+            ["MUI_NetworkSharing_RS_Content1"] = "To share this computer's internet connection, open [Mobile hotspot settings].",
+            ["MUI_NetworkSharing_RS_Tootip"] = "Shares this computer's internet connection through the Windows mobile hotspot.",
+            ["MUI_NetworkSharing_WiFi_ErrofInfo"] = "No Wi-Fi device to share the connection with.",
+            ["MUI_Password"] = "Password",
+            ["MUI_Password_ErrorInfo"] = "The password must be 8 to 63 characters long.",
+            ["MUI_PowerButton"] = "Power button",
+            ["MUI_RadioControlError"] = "The setting could not be changed.",
+            ["MUI_SSID"] = "Network name (SSID)",
+            ["MUI_SSID_ErrorInfo"] = "The network name must be 1 to 32 characters long.",
+            ["MUI_SelectFuncBelow"] = "Select a function below:",
+            ["MUI_SilentMode"] = "Silent mode",
+            ["MUI_SilentModeNote"] = "Keeps the fans quiet.",
+            ["MUI_Sunlight"] = "Sunlight reading",
+            ["MUI_Sunlight_Info"] = "Makes the screen easier to read in bright sunlight.",
+            ["MUI_SwitchLock_Fail"] = "SwitchLock can't be changed in the drive's present security state.",
+            ["MUI_SwitchLock_Info"] = "Locks the drive to this computer with a password.",
+            ["MUI_VNitro"] = "Lightbar",
+            ["MUI_VNitro_Info"] = "Sets when the lightbar is lit."
+        };
+
+        /// <summary>The text for a key of the host's string table; any other key stands for itself.</summary>
+        public string GetStringByKey(string key) => Strings.TryGetValue(key, out string text) ? text : key;
 
         public void SendTrackEvent(string action, string category, string label) =>
             Log.LogWrite(LogType.FileOnly, "SendTrackEvent", category + ": " + action + ", " + label);
