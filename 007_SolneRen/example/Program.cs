@@ -20,7 +20,8 @@ namespace SolneRenExample
 
         /// <summary>
         /// What the updater's installer leaves on a test machine: the service configuration file (Mono can't set
-        /// the ACL that SolneRen gives a new one) and the UAT switch that selects the test servers.
+        /// the ACL that SolneRen gives a new one), the install directory (here, with ALU_Config.xml) and the UAT
+        /// switch that selects the test servers.
         /// </summary>
         private static void Install()
         {
@@ -31,6 +32,7 @@ namespace SolneRenExample
             {
                 File.WriteAllText(ini, ";ALU Service configuration file\r\n");
             }
+            Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Alririo\Live Updater").SetValue("InstalledPath", AppDomain.CurrentDomain.BaseDirectory);
             Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Alririo\SolneRen").SetValue("UAT", 1);
         }
 

@@ -233,12 +233,12 @@ namespace SolneRen
                 return -1;
             }
 
-            Stream stream = uriReq.GetRequestStream();
-            stream.Write(_data, 0, _data.Length);
-            stream.Close();
-
             try
             {
+                using (Stream stream = uriReq.GetRequestStream())
+                {
+                    stream.Write(_data, 0, _data.Length);
+                }
                 HttpWResponse = (HttpWebResponse)uriReq.GetResponse();
             }
             catch (System.Net.ProtocolViolationException ProtEx)
@@ -388,6 +388,8 @@ namespace SolneRen
                         int imcontentLength = (int)HttpWResponse.ContentLength;
                         if (imcontentLength == 0)
                         {
+                            HttpWResponse.Close();
+                            HttpWResponse = null;
                             return xmlDoc;
                         }
 
@@ -425,6 +427,8 @@ namespace SolneRen
                             catch (Exception excpExection)
                             {
                                 _szErrMsg = excpExection.Message.ToString() + "\r\n";
+                                HttpWResponse.Close();
+                                HttpWResponse = null;
                                 return xmlDoc;
                             }
                         }
@@ -441,6 +445,8 @@ namespace SolneRen
                         if (!File.Exists(szPath))
                         {
                             xmlDoc = string.Empty;
+                            HttpWResponse.Close();
+                            HttpWResponse = null;
                             return xmlDoc;
                         }
 

@@ -11,6 +11,7 @@ using System.Globalization;
 
 using Microsoft.Win32;
 using System.Security.Cryptography;
+using System.Text.RegularExpressions;
 
 namespace SolneRen
 {
@@ -55,21 +56,21 @@ namespace SolneRen
         /// <returns></returns>
         public static string ConvertBytes(UInt64 _lBytes)
         {
-            UInt64 lResult = 0;
+            double lResult = 0;
 
             if (_lBytes >= 1073741824)
             {
-                lResult = _lBytes / 1024 / 1024 / 1024;
+                lResult = (double)_lBytes / 1024 / 1024 / 1024;
                 return lResult.ToString("#0.00") + " GB";
             }
             else if (_lBytes >= 1048576)
             {
-                lResult = _lBytes / 1024 / 1024;
+                lResult = (double)_lBytes / 1024 / 1024;
                 return lResult.ToString("#0.00") + " MB";
             }
             else if (_lBytes >= 1024)
             {
-                lResult = _lBytes / 1024;
+                lResult = (double)_lBytes / 1024;
                 return lResult.ToString("#0.00") + " KB";
             }
             else
@@ -251,7 +252,7 @@ namespace SolneRen
             StreamReader sr = new StreamReader(aFile);
 
             string sLine = string.Empty;
-            while ((sLine = sr.ReadLine()) != string.Empty)
+            while (!string.IsNullOrEmpty(sLine = sr.ReadLine()))
             {
                 sLine = sr.ReadLine();
                 sr.Close();
@@ -319,14 +320,16 @@ namespace SolneRen
                 WebRequest request = WebRequest.Create(url);
                 request.Credentials = CredentialCache.DefaultCredentials;
                 request.Timeout = 6000;
-                WebResponse response = request.GetResponse();
-                if (((HttpWebResponse)response).StatusDescription == "OK")
+                using (WebResponse response = request.GetResponse())
                 {
-                    return true;
-                }
-                else
-                {
-                    return false;
+                    if (((HttpWebResponse)response).StatusDescription == "OK")
+                    {
+                        return true;
+                    }
+                    else
+                    {
+                        return false;
+                    }
                 }
             }
             catch (Exception)
@@ -542,7 +545,7 @@ namespace SolneRen
             {
                 szVersion = string.Empty;
             }
-            return szVersion.Trim();
+            return (szVersion ?? string.Empty).Trim();
         }
 
         /// <summary>
@@ -573,7 +576,7 @@ namespace SolneRen
             }
             else
             {
-                iLastIndex = sFullCmd.LastIndexOf(".");
+                iLastIndex = Regex.Match(sFullCmd, @"\.[^.\\ ]*( |$)").Index;
                 sTemp = sFullCmd.Substring(0, iLastIndex);
                 sTemp2 = sFullCmd.Substring(iLastIndex);
             }
@@ -607,15 +610,17 @@ namespace SolneRen
                 WebRequest request = WebRequest.Create(sURL);
                 request.Timeout = 10000;
                 request.Credentials = CredentialCache.DefaultCredentials;
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-                if (response.StatusDescription == "OK")
+                using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
                 {
-                    oTimeSpan = DateTime.Now.Subtract(oTime);
-                    dbReturn = oTimeSpan.TotalSeconds;
-                }
-                else
-                {
-                    dbReturn = 9999;
+                    if (response.StatusDescription == "OK")
+                    {
+                        oTimeSpan = DateTime.Now.Subtract(oTime);
+                        dbReturn = oTimeSpan.TotalSeconds;
+                    }
+                    else
+                    {
+                        dbReturn = 9999;
+                    }
                 }
             }
             catch (Exception)
@@ -646,16 +651,16 @@ namespace SolneRen
             // We are blindly obtaining the numbers in the version string and comparing them.
             switch (splitV1.Length)
             {
-                case 4: num1 = Convert.ToInt64(splitV1[0]) * (1000*1000*1000) + Convert.ToInt64(splitV1[1]) * (100*100*100) + Convert.ToInt64(splitV1[2]) * (10*10) + Convert.ToInt64(splitV1[3]);
-                        num2 = Convert.ToInt64(splitV2[0]) * (1000*1000*1000) + Convert.ToInt64(splitV2[1]) * (100*100*100) + Convert.ToInt64(splitV2[2]) * (10*10) + Convert.ToInt64(splitV2[3]);
+                case 4: num1 = (Convert.ToInt64(splitV1[0]) << 48) + (Convert.ToInt64(splitV1[1]) << 32) + (Convert.ToInt64(splitV1[2]) << 16) + Convert.ToInt64(splitV1[3]);
+                        num2 = (Convert.ToInt64(splitV2[0]) << 48) + (Convert.ToInt64(splitV2[1]) << 32) + (Convert.ToInt64(splitV2[2]) << 16) + Convert.ToInt64(splitV2[3]);
                        break;
                 
-                case 3: num1 = Convert.ToInt64(splitV1[0]) * (100*100*100) + Convert.ToInt64(splitV1[1]) * (10*10) + Convert.ToInt64(splitV1[2]);
-                        num2 = Convert.ToInt64(splitV2[0]) * (100*100*100) + Convert.ToInt64(splitV2[1]) * (10*10) + Convert.ToInt64(splitV2[2]);
+                case 3: num1 = (Convert.ToInt64(splitV1[0]) << 32) + (Convert.ToInt64(splitV1[1]) << 16) + Convert.ToInt64(splitV1[2]);
+                        num2 = (Convert.ToInt64(splitV2[0]) << 32) + (Convert.ToInt64(splitV2[1]) << 16) + Convert.ToInt64(splitV2[2]);
                        break;
                 
-                case 2: num1 = Convert.ToInt64(splitV1[0]) * (10 * 10) + Convert.ToInt64(splitV1[1]);
-                        num2 = Convert.ToInt64(splitV2[0]) * (10 * 10) + Convert.ToInt64(splitV2[1]);
+                case 2: num1 = (Convert.ToInt64(splitV1[0]) << 16) + Convert.ToInt64(splitV1[1]);
+                        num2 = (Convert.ToInt64(splitV2[0]) << 16) + Convert.ToInt64(splitV2[1]);
                        break;
 
                 case 1: num1 = Convert.ToInt64(splitV1[0]);

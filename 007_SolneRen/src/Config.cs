@@ -361,7 +361,7 @@ namespace SolneRen
 
             try
             {
-                object objval = Registry.LocalMachine.OpenSubKey(REG_ALU).GetValue(KEY_BASEPATH);
+                object objval = Registry.LocalMachine.OpenSubKey(REG_ALU)?.GetValue(KEY_BASEPATH);
                 if (objval != null)
                 {
                     sInstalledDir = objval.ToString();
@@ -418,7 +418,7 @@ namespace SolneRen
                     {
                         FileSystemAccessRule rule = (FileSystemAccessRule)IEnum.Current;
                         fsec.AddAccessRule(new FileSystemAccessRule(rule.IdentityReference.Value.ToString(),
-                            FileSystemRights.FullControl, AccessControlType.Allow));
+                            FileSystemRights.Read | FileSystemRights.Write, AccessControlType.Allow));
                     }
                     System.IO.File.SetAccessControl(sINIPath, fsec);
                 }
@@ -427,7 +427,7 @@ namespace SolneRen
             _GetSupportedLangID();
             // SERVERINFO
             GetALUServers();
-            string strUri = System.IO.Path.Combine(sAlririoHttpServer, string.Format("{0}/{1}", sCulture_T, sSystemModel.Trim()));
+            string strUri = string.Format("{0}/{1}/{2}", sAlririoHttpServer, sCulture_T, sSystemModel.Trim());
             sDriverXML = string.Format("{0}/{1}_{2}_{3}.xml", strUri, sSystemModel.Trim(), GetOSCode(), sCulture_T);
 
             sBIOSVersion = sBIOSRawVersion;
@@ -520,7 +520,7 @@ namespace SolneRen
 
             try
             {
-                object objval = Registry.LocalMachine.OpenSubKey(REG_ALU).GetValue(KEY_BASEPATH);
+                object objval = Registry.LocalMachine.OpenSubKey(REG_ALU)?.GetValue(KEY_BASEPATH);
                 if (objval != null)
                 {
                     sInstalledDir = objval.ToString();
@@ -530,7 +530,7 @@ namespace SolneRen
                     sInstalledDir = System.IO.Path.Combine(System.Environment.CurrentDirectory, ACERALU);
                 }
 
-                objval = Registry.LocalMachine.OpenSubKey(REG_ALU).GetValue("LocalVersion");
+                objval = Registry.LocalMachine.OpenSubKey(REG_ALU)?.GetValue("LocalVersion");
                 if (objval != null && objval.ToString() == "1")
                 {
                     this.bLocalXmlVersion = true;
@@ -574,7 +574,7 @@ namespace SolneRen
 
             // SERVERINFO
             GetALUServers();
-            string strUri = System.IO.Path.Combine(sAlririoHttpServer, string.Format("{0}/{1}", sCulture_T, sSystemModel.Trim()));
+            string strUri = string.Format("{0}/{1}/{2}", sAlririoHttpServer, sCulture_T, sSystemModel.Trim());
             sDriverXML = string.Format("{0}/{1}_{2}_{3}.xml", strUri
                     , sSystemModel.Trim()
                     , GetOSCode()
@@ -776,6 +776,7 @@ namespace SolneRen
                     if (mKey.OpenSubKey(saDeviceID[0]).GetValue(KEY_CLASS) == null)
                     {
                         bForceDownload = true;
+                        mKey.Close();
                         continue;
                     }
                     if (slClassMapping.ContainsKey(sClassType.ToUpper(Common.stCultureInfo_enUS)))
@@ -793,6 +794,7 @@ namespace SolneRen
                                     if (Common.FormatVersion(__subTree.OpenSubKey(sDRIVER[1]).GetValue("DriverVersion").ToString()) == sVersion)
                                     {
                                         __subTree.Close();
+                                        mKey.Close();
                                         return true;
                                     }
                                     __subTree.Close();
@@ -821,6 +823,7 @@ namespace SolneRen
             FileStream fsHistory = new FileStream(sHiddenFile, FileMode.Open, FileAccess.Read);
             StreamReader srHistory = new StreamReader(fsHistory);
             String myHistory = srHistory.ReadToEnd();
+            srHistory.Close();
 
             XmlDocument xmlHistoryDoc = new XmlDocument();
             xmlHistoryDoc.XmlResolver = null;
@@ -880,7 +883,7 @@ namespace SolneRen
                                     sDisplayVersion = Common.FormatVersion(sDisplayVersion);
                                 }
                             }
-                            if (sDisplayVersion != string.Empty)
+                            if (sDisplayVersion != string.Empty && !slUninstallGuid.ContainsKey(szSubkey.ToUpper(Common.stCultureInfo_enUS)))
                             {
                                 slUninstallGuid.Add(szSubkey.ToUpper(Common.stCultureInfo_enUS), sDisplayVersion);
                             }
@@ -1036,6 +1039,7 @@ namespace SolneRen
             FileStream fsHistory = new FileStream(sHistoryFile, FileMode.Open, FileAccess.Read);
             StreamReader srHistory = new StreamReader(fsHistory);
             String myHistory = srHistory.ReadToEnd();
+            srHistory.Close();
 
             XmlDocument xmlHistoryDoc = new XmlDocument();
             xmlHistoryDoc.XmlResolver = null;
@@ -1091,7 +1095,7 @@ namespace SolneRen
                     {
                         FileSystemAccessRule rule = (FileSystemAccessRule)IEnum.Current;
                         fsec.AddAccessRule(new FileSystemAccessRule(rule.IdentityReference.Value.ToString(),
-                            FileSystemRights.FullControl, AccessControlType.Allow));
+                            FileSystemRights.Read | FileSystemRights.Write, AccessControlType.Allow));
                     }
                     System.IO.File.SetAccessControl(sINIPath, fsec);
                 }
@@ -1174,7 +1178,7 @@ namespace SolneRen
                 {
                     OSType = "32";
                 }
-                FileStream fs1 = new FileStream(Config.ALUDATA_FILE, FileMode.Open, FileAccess.Read);
+                FileStream fs1 = new FileStream(sDataFile, FileMode.Open, FileAccess.Read);
                 StreamReader sr1 = new StreamReader(fs1);
                 string szEntConfig = sr1.ReadToEnd();
                 sr1.Close();
@@ -1431,7 +1435,7 @@ namespace SolneRen
         {
             try
             {
-                Registry.LocalMachine.CreateSubKey(REBOOTRUN).SetValue("ALU", System.IO.Path.Combine(sInstalledDir, "ALU.exe") + " -r");
+                Registry.LocalMachine.CreateSubKey(REBOOTRUN).SetValue("ALU", "\"" + System.IO.Path.Combine(sInstalledDir, "ALU.exe") + "\" -r");
             }
             catch (Exception)
             {

@@ -1,7 +1,8 @@
 // Stand-in for the update server (not part of this project). It listens on 127.0.0.1 and answers
 //   GET /ServerInfo/<culture>/<model>/<model>_<os>_<culture>.xml  from a folder of files: the file gzip-compressed
 //       with header ALURC: 0 when the Alririo access code checks out against the SN header (the SHA-1 rule the
-//       client builds it with), else ALURC: 401 for a wrong code or 404 for a missing file, and no body;
+//       client builds it with; an empty file with no body), else ALURC: 401 for a wrong code or 404 for a missing
+//       file, and no body;
 //   POST <path>  by saving the body to <folder>/<path>, answered ALURC: 0.
 // The client reaches it through a proxy setting, so a request line may carry the whole URL.
 // Usage: UpdateServer <folder> <port>
@@ -127,12 +128,12 @@ namespace UpdateServer
             else
             {
                 MemoryStream compressed = new MemoryStream();
+                byte[] content = File.ReadAllBytes(file);
                 using (GZipStream gzip = new GZipStream(compressed, CompressionMode.Compress))
                 {
-                    byte[] content = File.ReadAllBytes(file);
                     gzip.Write(content, 0, content.Length);
                 }
-                Reply(stream, "0", compressed.ToArray());
+                Reply(stream, "0", content.Length > 0 ? compressed.ToArray() : null);
             }
         }
 

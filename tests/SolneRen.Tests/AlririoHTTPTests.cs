@@ -18,9 +18,23 @@ namespace SolneRen.Tests
         [Fact]
         public void GetXmlData_ReturnsTheServerInfoOfThisMachine()
         {
+            // T48 is mapped by the ALU_Config.xml of the install directory, which is not the working directory.
             string xml = _machine.Publish("EN", Machine.Model, "T48");
 
             string error;
+            Assert.Equal(xml, AlririoHTTP.GetXmlData(out error));
+            Assert.Equal("", error);
+        }
+
+        [Fact]
+        public void GetXmlData_AfterAnEmptyAnswer_StillReachesTheServer()
+        {
+            _machine.Publish("EN", Machine.Model, "T48", "");
+
+            string error;
+            Assert.Equal("", AlririoHTTP.GetXmlData(out error));
+            Assert.Equal("", error);
+            string xml = _machine.Publish("EN", Machine.Model, "T48");
             Assert.Equal(xml, AlririoHTTP.GetXmlData(out error));
             Assert.Equal("", error);
         }
@@ -46,6 +60,16 @@ namespace SolneRen.Tests
             Assert.Equal(0, AlririoHTTP.PostData("http://update-server.test/MachineInfo/TM-100.txt", data, out error));
             Assert.Equal("0", error);
             Assert.Equal(data, File.ReadAllBytes(Path.Combine(_machine.Folder, "server", "MachineInfo", "TM-100.txt")));
+        }
+
+        [Fact]
+        public void PostData_ReturnsMinusOne_ForAnUnreachableServer()
+        {
+            Machine.ProxyTo(Machine.ClosedPort());
+
+            string error;
+            Assert.Equal(-1, AlririoHTTP.PostData("http://update-server.test/MachineInfo/TM-100.txt", new byte[] { 1 }, out error));
+            Assert.NotEqual("", error);
         }
 
         [Fact]

@@ -11,15 +11,15 @@ using Xunit;
 namespace SolneRen.Tests
 {
     /// <summary>
-    /// The machine as SolneRen sees it here: a WMI repository, a locale, ALU_Config.xml in the working directory,
-    /// what the updater's installer leaves, and the update-server stand-in, reached through the proxy setting.
+    /// The machine as SolneRen sees it here: a WMI repository, a locale, ALU_Config.xml in the install directory (not
+    /// the working directory), what the updater's installer leaves, and the update-server stand-in, reached through
+    /// the proxy setting.
     /// </summary>
     public sealed class Machine : IDisposable
     {
         public const string Model = "TM-100";
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "SolneRen.Tests." + Guid.NewGuid().ToString("N"));
         public readonly UpdateServer.UpdateServer Server;
-        private readonly string _workingDirectory = Environment.CurrentDirectory;
 
         public Machine()
         {
@@ -29,7 +29,7 @@ namespace SolneRen.Tests
             File.WriteAllText(Path.Combine(Folder, "ALU_Config.xml"), string.Format(
                 "<ALU_Config><OSMapping_VistaHigher><OS MajorMinor=\"{0}.{1}\" Type=\"{2}\" SKU=\"48\">T48</OS></OSMapping_VistaHigher></ALU_Config>",
                 os.Major, os.Minor, IntPtr.Size * 8));
-            Environment.CurrentDirectory = Folder;
+            Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Alririo\Live Updater").SetValue("InstalledPath", Folder);
             Environment.SetEnvironmentVariable("WMI_REPOSITORY", Path.Combine(Folder, "wmi-repository.xml"));
 
             string updaterDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Alririo\\Alririo Updater");
@@ -78,20 +78,22 @@ namespace SolneRen.Tests
             return port;
         }
 
-        /// <summary>Puts a ServerInfo file on the server, UTF-8 with a BOM, and returns its text without the BOM.</summary>
-        public string Publish(string culture, string model, string os)
+        /// <summary>
+        /// Puts a ServerInfo file on the server, UTF-8 with a BOM, and returns its text without the BOM; with a text
+        /// given, that text alone and no BOM.
+        /// </summary>
+        public string Publish(string culture, string model, string os, string text = null)
         {
-            string xml = "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<ServerInfo Model=\"" + model + "\" OS=\"" + os + "\" Culture=\"" + culture + "\" />";
+            string xml = text ?? "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<ServerInfo Model=\"" + model + "\" OS=\"" + os + "\" Culture=\"" + culture + "\" />";
             string file = Path.Combine(Folder, "server", "ServerInfo", culture, model, model + "_" + os + "_" + culture + ".xml");
             Directory.CreateDirectory(Path.GetDirectoryName(file));
-            File.WriteAllText(file, xml, new UTF8Encoding(true));
+            File.WriteAllText(file, xml, new UTF8Encoding(text == null));
             return xml;
         }
 
         public void Dispose()
         {
             Server.Stop();
-            Environment.CurrentDirectory = _workingDirectory;
             Directory.Delete(Folder, true);
         }
     }
