@@ -211,15 +211,15 @@ namespace DustDefender
             switch (htmlColor.Length)
             {
                 case 3:
-                    red = byte.Parse(htmlColor.Substring(0, 1), NumberStyles.HexNumber);
-                    green = byte.Parse(htmlColor.Substring(1, 1), NumberStyles.HexNumber);
-                    blue = byte.Parse(htmlColor.Substring(2, 1), NumberStyles.HexNumber);
+                    red = (byte)(0x11 * byte.Parse(htmlColor.Substring(0, 1), NumberStyles.HexNumber));
+                    green = (byte)(0x11 * byte.Parse(htmlColor.Substring(1, 1), NumberStyles.HexNumber));
+                    blue = (byte)(0x11 * byte.Parse(htmlColor.Substring(2, 1), NumberStyles.HexNumber));
                     break;
                 case 4:
-                    alpha = byte.Parse(htmlColor.Substring(0, 1), NumberStyles.HexNumber);
-                    red = byte.Parse(htmlColor.Substring(1, 1), NumberStyles.HexNumber);
-                    green = byte.Parse(htmlColor.Substring(2, 1), NumberStyles.HexNumber);
-                    blue = byte.Parse(htmlColor.Substring(3, 1), NumberStyles.HexNumber);
+                    alpha = (byte)(0x11 * byte.Parse(htmlColor.Substring(0, 1), NumberStyles.HexNumber));
+                    red = (byte)(0x11 * byte.Parse(htmlColor.Substring(1, 1), NumberStyles.HexNumber));
+                    green = (byte)(0x11 * byte.Parse(htmlColor.Substring(2, 1), NumberStyles.HexNumber));
+                    blue = (byte)(0x11 * byte.Parse(htmlColor.Substring(3, 1), NumberStyles.HexNumber));
                     break;
                 case 6:
                     red = byte.Parse(htmlColor.Substring(0, 2), NumberStyles.HexNumber);
@@ -245,8 +245,8 @@ namespace DustDefender
                 FanTableState.State = true;
                 FanTableStateChanged();
 
-                NamedPipeClientStream cline_stream = new NamedPipeClientStream(".", _host.AdminAgentPipeName, PipeDirection.InOut);
-                cline_stream.Connect();
+                using NamedPipeClientStream cline_stream = new NamedPipeClientStream(".", _host.AdminAgentPipeName, PipeDirection.InOut);
+                cline_stream.Connect(3000);
                 int result = 0;
                 result = await Task.Run(() =>
                 {
@@ -257,8 +257,8 @@ namespace DustDefender
                 });
                 cline_stream.Close();
 
-                cline_stream = new NamedPipeClientStream(".", "treadstone_qa_service", PipeDirection.InOut);
-                cline_stream.Connect();
+                using NamedPipeClientStream qa_stream = new NamedPipeClientStream(".", "treadstone_qa_service", PipeDirection.InOut);
+                qa_stream.Connect(3000);
                 long intput = 0;
                 if (is_bios_larger_equal_2_62)
                 {
@@ -270,10 +270,10 @@ namespace DustDefender
                 }
                 Task<int> task = Task.Run(() =>
                 {
-                    IPCMethods.SendCommandByNamedPipe(cline_stream, 13, intput);
-                    cline_stream.WaitForPipeDrain();
+                    IPCMethods.SendCommandByNamedPipe(qa_stream, 13, intput);
+                    qa_stream.WaitForPipeDrain();
                     Byte[] byte_cline_buffer = new byte[sizeof(Int32) + (sizeof(Byte) * 5)]; //size: header + "result"
-                    cline_stream.Read(byte_cline_buffer, 0, byte_cline_buffer.Length);
+                    qa_stream.Read(byte_cline_buffer, 0, byte_cline_buffer.Length);
                     return BitConverter.ToInt32(byte_cline_buffer, 5); //index of 1st response byte in byte_cline_buffer, size: header
                 });
                 result = await task;
@@ -287,10 +287,12 @@ namespace DustDefender
                         _host.ShowErrInfoUI(_pluginID);
                     }
                 }
-                cline_stream.Close();
+                qa_stream.Close();
             }
             catch (Exception ex)
             {
+                FanTableState.State = false;
+                FanTableStateChanged();
                 Log.LogWrite(_host.Log, LogType.Error, MethodBase.GetCurrentMethod().Name, "An error occurred: " + ex.Message);
             }
         }
@@ -304,8 +306,9 @@ namespace DustDefender
                     Process.Start(AppDomain.CurrentDomain.BaseDirectory + "\\plugins\\DustDefender\\DustDefenderClean.exe");
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                Log.LogWrite(_host.Log, LogType.Error, MethodBase.GetCurrentMethod().Name, "An error occurred: " + ex.Message);
             }
         }
 
@@ -356,46 +359,53 @@ namespace DustDefender
 
         private async void InitialUIState()
         {
-            if ((Registry.CheckLM(QUICKACCESS_REG_PATH, REG_VALU_PLATFORM, 0) != (int)PLATFORM.Desktop) &&
-                (Registry.CheckLM(QUICKACCESS_REG_PATH, DUSTDEFENDER_REG_VALUE, 0) == 1))
+            try
             {
-                NamedPipeClientStream cline_stream = new NamedPipeClientStream(".", "treadstone_qa_service", PipeDirection.InOut);
-                cline_stream.Connect();
-
-                int intput = 0;
-                intput = 775;
-                Task<Int64> task = Task.Run(() =>
+                if ((Registry.CheckLM(QUICKACCESS_REG_PATH, REG_VALU_PLATFORM, 0) != (int)PLATFORM.Desktop) &&
+                    (Registry.CheckLM(QUICKACCESS_REG_PATH, DUSTDEFENDER_REG_VALUE, 0) == 1))
                 {
-                    IPCMethods.SendCommandByNamedPipe(cline_stream, 14, intput);
-                    cline_stream.WaitForPipeDrain();
-                    Byte[] byte_cline_buffer = new byte[sizeof(Int64) + (sizeof(Byte) * 5)]; //size: header + "result"
-                    cline_stream.Read(byte_cline_buffer, 0, byte_cline_buffer.Length);
-                    return BitConverter.ToInt64(byte_cline_buffer, 5); //index of 1st response byte in byte_cline_buffer, size: header
-                });
-                UInt64 res_p1 = 0;
-                Int64 POWER_res = await task;
+                    using NamedPipeClientStream cline_stream = new NamedPipeClientStream(".", "treadstone_qa_service", PipeDirection.InOut);
+                    cline_stream.Connect(3000);
 
-                res_p1 = unchecked((UInt64)POWER_res);
-                if ((res_p1 & 0xff) == 0) // 0 : no error; else : error
-                {
-                    if(is_bios_larger_equal_2_62)
+                    int intput = 0;
+                    intput = 775;
+                    Task<Int64> task = Task.Run(() =>
                     {
-                        if (((res_p1 & 0xff000000) >> 24) == 1) // check enable or not for dust defender
+                        IPCMethods.SendCommandByNamedPipe(cline_stream, 14, intput);
+                        cline_stream.WaitForPipeDrain();
+                        Byte[] byte_cline_buffer = new byte[sizeof(Int64) + (sizeof(Byte) * 5)]; //size: header + "result"
+                        cline_stream.Read(byte_cline_buffer, 0, byte_cline_buffer.Length);
+                        return BitConverter.ToInt64(byte_cline_buffer, 5); //index of 1st response byte in byte_cline_buffer, size: header
+                    });
+                    UInt64 res_p1 = 0;
+                    Int64 POWER_res = await task;
+
+                    res_p1 = unchecked((UInt64)POWER_res);
+                    if ((res_p1 & 0xff) == 0) // 0 : no error; else : error
+                    {
+                        if(is_bios_larger_equal_2_62)
                         {
-                            button_cleannow_color_set(false);
-                            _host.StartLoadingAnimation(_pluginID);
+                            if (((res_p1 & 0xff000000) >> 24) == 1) // check enable or not for dust defender
+                            {
+                                button_cleannow_color_set(false);
+                                _host.StartLoadingAnimation(_pluginID);
+                            }
+                        }
+                        else
+                        {
+                            if (((res_p1 & 0xff00) >> 8) == 1) // check enable or not for dust defender
+                            {
+                                button_cleannow_color_set(false);
+                                _host.StartLoadingAnimation(_pluginID);
+                            }
                         }
                     }
-                    else
-                    {
-                        if (((res_p1 & 0xff00) >> 8) == 1) // check enable or not for dust defender
-                        {
-                            button_cleannow_color_set(false);
-                            _host.StartLoadingAnimation(_pluginID);
-                        }
-                    }
+                    cline_stream.Close();
                 }
-                cline_stream.Close();
+            }
+            catch (Exception ex)
+            {
+                Log.LogWrite(_host.Log, LogType.Error, MethodBase.GetCurrentMethod().Name, "An error occurred: " + ex.Message);
             }
         }
 

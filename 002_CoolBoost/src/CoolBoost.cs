@@ -94,9 +94,9 @@ namespace CoolBoost
                 _host.SendTrackEvent(track_value, "FunctionControl", COOLBOOST_REG_VALUE);
 
                 _host.StartLoadingAnimation(_pluginID);
-                NamedPipeClientStream cline_stream = new NamedPipeClientStream(".", "treadstone_qa_service", PipeDirection.InOut);
+                using NamedPipeClientStream cline_stream = new NamedPipeClientStream(".", "treadstone_qa_service", PipeDirection.InOut);
 
-                cline_stream.Connect();
+                cline_stream.Connect(3000);
                 if (is_bios_larger_equal_2_62)
                 {
                     try
@@ -151,6 +151,9 @@ namespace CoolBoost
             }
             catch (Exception ex)
             {
+                _host.SetErrInfo(_pluginID, _host.GetStringByKey("MUI_RadioControlError"));
+                _host.ShowErrInfoUI(_pluginID);
+                _host.StopLoadingAnimation(_pluginID);
                 TsDotNetLib.Log.LogWrite(_host.Log, TsDotNetLib.LogType.ERROR, MethodBase.GetCurrentMethod().Name
                                             , "An error occurred: " + ex.Message);
             }
@@ -197,19 +200,19 @@ namespace CoolBoost
             {
                 case 3:
                     {
-                        r = Byte.Parse(htmlColor.Substring(0, 1), System.Globalization.NumberStyles.HexNumber);
-                        g = Byte.Parse(htmlColor.Substring(1, 1), System.Globalization.NumberStyles.HexNumber);
-                        b = Byte.Parse(htmlColor.Substring(2, 1), System.Globalization.NumberStyles.HexNumber);
+                        r = (byte)(0x11 * Byte.Parse(htmlColor.Substring(0, 1), System.Globalization.NumberStyles.HexNumber));
+                        g = (byte)(0x11 * Byte.Parse(htmlColor.Substring(1, 1), System.Globalization.NumberStyles.HexNumber));
+                        b = (byte)(0x11 * Byte.Parse(htmlColor.Substring(2, 1), System.Globalization.NumberStyles.HexNumber));
 
                         break;
                     }
 
                 case 4:
                     {
-                        a = Byte.Parse(htmlColor.Substring(0, 1), System.Globalization.NumberStyles.HexNumber);
-                        r = Byte.Parse(htmlColor.Substring(1, 1), System.Globalization.NumberStyles.HexNumber);
-                        g = Byte.Parse(htmlColor.Substring(2, 1), System.Globalization.NumberStyles.HexNumber);
-                        b = Byte.Parse(htmlColor.Substring(3, 1), System.Globalization.NumberStyles.HexNumber);
+                        a = (byte)(0x11 * Byte.Parse(htmlColor.Substring(0, 1), System.Globalization.NumberStyles.HexNumber));
+                        r = (byte)(0x11 * Byte.Parse(htmlColor.Substring(1, 1), System.Globalization.NumberStyles.HexNumber));
+                        g = (byte)(0x11 * Byte.Parse(htmlColor.Substring(2, 1), System.Globalization.NumberStyles.HexNumber));
+                        b = (byte)(0x11 * Byte.Parse(htmlColor.Substring(3, 1), System.Globalization.NumberStyles.HexNumber));
 
                         break;
                     }
@@ -245,8 +248,8 @@ namespace CoolBoost
                 long RadioOffset;
                 if ((TsDotNetLib.Registry.CheckLM(QUICKACCESS_REG_PATH, REG_VALU_PLATFORM, (uint)PLATFORM.Notebook) == 1) == false&&TsDotNetLib.Registry.CheckLM(QUICKACCESS_REG_PATH, COOLBOOST_REG_VALUE, 0) == 1)
                 {
-                    NamedPipeClientStream cline_stream = new NamedPipeClientStream(".", "treadstone_qa_service", PipeDirection.InOut);
-                    cline_stream.Connect();
+                    using NamedPipeClientStream cline_stream = new NamedPipeClientStream(".", "treadstone_qa_service", PipeDirection.InOut);
+                    cline_stream.Connect(3000);
 
                     int intput = 0;
                     intput = 519;
@@ -278,6 +281,7 @@ namespace CoolBoost
             }
             catch (Exception ex)
             {
+                _host.StopLoadingAnimation(_pluginID);
                 TsDotNetLib.Log.LogWrite(_host.Log, TsDotNetLib.LogType.ERROR, MethodBase.GetCurrentMethod().Name
                                             , "An error occurred: " + ex.Message);
             }

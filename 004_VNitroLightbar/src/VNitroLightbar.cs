@@ -146,7 +146,7 @@ namespace VNitroLightbar
             }
         }
 
-        private object _lockObj = new object();
+        private SemaphoreSlim _lockObj = new SemaphoreSlim(1, 1);
         /// <summary>
         /// 这个函数用来触发检测Lightbar状态并刷新UI
         /// </summary>
@@ -159,11 +159,11 @@ namespace VNitroLightbar
                     _host.StartLoadingAnimation(_pluginID);
                 }
 
-                Monitor.Enter(_lockObj);
+                await _lockObj.WaitAsync();
                 if (Registry.CheckLM(_host.QuickAccessRegPath, "Platform") != 1)
                 {
-                    NamedPipeClientStream pipeClient = new NamedPipeClientStream(".", "treadstone_service", PipeDirection.InOut);
-                    pipeClient.Connect();
+                    using NamedPipeClientStream pipeClient = new NamedPipeClientStream(".", "treadstone_service", PipeDirection.InOut);
+                    pipeClient.Connect(3000);
                     uint subcmd = 0;
                     GetStateResult res = await Task.Run(() =>
                     {
@@ -187,7 +187,7 @@ namespace VNitroLightbar
                         if (res.state != 0)
                         {
                             _combobox.SelectionChanged -= combobox_SelectionChanged; //临时取消事件，防止bug
-                            _combobox.SelectedValue = res.state == (uint)LightbarState.On ? 1 : 0;
+                            _combobox.SelectedValue = res.state == (uint)LightbarState.On ? "1" : "0";
                             _combobox.SelectionChanged += combobox_SelectionChanged; //重新绑定事件
                         }
                     }
@@ -205,7 +205,7 @@ namespace VNitroLightbar
             }
             finally
             {
-                Monitor.Exit(_lockObj);
+                _lockObj.Release();
                 if (showLoadingAnimation == true)
                 {
                     _host.StopLoadingAnimation(_pluginID);
@@ -232,7 +232,7 @@ namespace VNitroLightbar
                     _host.StartLoadingAnimation(_pluginID);
                 }
 
-                Monitor.Enter(_lockObj);
+                await _lockObj.WaitAsync();
                 if (Registry.CheckLM(_host.QuickAccessRegPath, "Platform") != 1)
                 {
                     uint state = (uint)LightbarState.Auto; //避免为0或3时发生导致状态设定错乱
@@ -256,8 +256,8 @@ namespace VNitroLightbar
                         //执行Off操作
                         state = (uint)LightbarState.Off;
                     }
-                    NamedPipeClientStream pipeClient = new NamedPipeClientStream(".", "treadstone_service", PipeDirection.InOut);
-                    pipeClient.Connect();
+                    using NamedPipeClientStream pipeClient = new NamedPipeClientStream(".", "treadstone_service", PipeDirection.InOut);
+                    pipeClient.Connect(3000);
                     uint subcmd = 1;
                     uint errcode = await Task.Run(() =>
                     {
@@ -282,7 +282,7 @@ namespace VNitroLightbar
             }
             finally
             {
-                Monitor.Exit(_lockObj);
+                _lockObj.Release();
                 if (showLoadingAnimation == true)
                 {
                     _host.StopLoadingAnimation(_pluginID);
