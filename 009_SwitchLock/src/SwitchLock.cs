@@ -131,21 +131,34 @@ namespace SwitchLock
                     if (!mtx.WaitOne(30000))
                     {
                         Log.LogWrite(_host.Log, LogType.Error, MethodInfo.GetCurrentMethod().Name, "Waiting for mutex timeout expired.(ID:cRAod)");
+                        mtx.Dispose();
                         return false;
                     }
 
-                    var npipeClient = new NamedPipeClientStream(".", "treadstone_qa_service", PipeDirection.InOut);
-                    npipeClient.Connect();
-                    
-                    IPCMethods.SendCommandByNamedPipe(npipeClient, (int)IPCAction.InvokePlugin, subcmd);
-                    npipeClient.WaitForPipeDrain();
-                    byte[] bytesRead = new byte[6];
-                    npipeClient.Read(bytesRead, 0, bytesRead.Length);
-                    bool result = Convert.ToBoolean(bytesRead[5]);
-                    npipeClient.Close();
+                    try
+                    {
+                        using var npipeClient = new NamedPipeClientStream(".", "treadstone_qa_service", PipeDirection.InOut);
+                        npipeClient.Connect(3000);
 
-                    mtx.ReleaseMutex();
-                    return result;
+                        IPCMethods.SendCommandByNamedPipe(npipeClient, (int)IPCAction.InvokePlugin, subcmd);
+                        npipeClient.WaitForPipeDrain();
+                        byte[] bytesRead = new byte[6];
+                        npipeClient.Read(bytesRead, 0, bytesRead.Length);
+                        bool result = Convert.ToBoolean(bytesRead[5]);
+                        npipeClient.Close();
+
+                        return result;
+                    }
+                    catch (Exception ex)
+                    {
+                        Log.LogWrite(_host.Log, LogType.Error, MethodInfo.GetCurrentMethod().Name, "An error occurred: " + ex.Message);
+                        return false;
+                    }
+                    finally
+                    {
+                        mtx.ReleaseMutex();
+                        mtx.Dispose();
+                    }
                 });
 
                 if (!isSuccess)
@@ -158,8 +171,8 @@ namespace SwitchLock
                 {
                     try
                     {
-                        var npipeClient = new NamedPipeClientStream(".", "treadstone_qa_service", PipeDirection.InOut);
-                        npipeClient.Connect();
+                        using var npipeClient = new NamedPipeClientStream(".", "treadstone_qa_service", PipeDirection.InOut);
+                        npipeClient.Connect(3000);
                         if (_radioBtn.IsChecked)
                         {
                             IPCMethods.SendCommandByNamedPipe(npipeClient, (int)IPCAction.LaunchProcess, @"Plugins\SwitchLock\SwitchLockWindow.exe", (long)NotificatorMsgID.NID_SWITCHLOCK_CHANGE, "-msg check");
@@ -177,6 +190,7 @@ namespace SwitchLock
             }
             catch (Exception ex)
             {
+                _host.StopLoadingAnimation(_pluginID);
                 Log.LogWrite(_host.Log, LogType.Error, MethodInfo.GetCurrentMethod().Name, "An error occurred: " + ex.Message);
             }
         }
@@ -274,23 +288,35 @@ namespace SwitchLock
                 {
                     Log.LogWrite(_host.Log, LogType.Error, MethodInfo.GetCurrentMethod().Name, "Waiting for mutex timeout expired.(ID:P10Zz)");
                     getStateResult.IsSuccess = false;
+                    mtx.Dispose();
                     return getStateResult;
                 }
 
-                var npipeClient = new NamedPipeClientStream(".", "treadstone_qa_service", PipeDirection.InOut);
-                npipeClient.Connect();
+                try
+                {
+                    using var npipeClient = new NamedPipeClientStream(".", "treadstone_qa_service", PipeDirection.InOut);
+                    npipeClient.Connect(3000);
 
-                IPCMethods.SendCommandByNamedPipe(npipeClient, (int)IPCAction.InvokePlugin, 4);
-                npipeClient.WaitForPipeDrain();
-                byte[] bytesRead = new byte[19];
-                npipeClient.Read(bytesRead, 0, bytesRead.Length);
-                npipeClient.Close();
+                    IPCMethods.SendCommandByNamedPipe(npipeClient, (int)IPCAction.InvokePlugin, 4);
+                    npipeClient.WaitForPipeDrain();
+                    byte[] bytesRead = new byte[19];
+                    npipeClient.Read(bytesRead, 0, bytesRead.Length);
+                    npipeClient.Close();
 
-                getStateResult.IsSuccess = BitConverter.ToBoolean(bytesRead, 5);
-                getStateResult.IsPwdSet = BitConverter.ToBoolean(bytesRead, 10);
-                getStateResult.SecurityStatus = BitConverter.ToUInt32(bytesRead, 15);
-
-                mtx.ReleaseMutex();
+                    getStateResult.IsSuccess = BitConverter.ToBoolean(bytesRead, 5);
+                    getStateResult.IsPwdSet = BitConverter.ToBoolean(bytesRead, 10);
+                    getStateResult.SecurityStatus = BitConverter.ToUInt32(bytesRead, 15);
+                }
+                catch (Exception ex)
+                {
+                    Log.LogWrite(_host.Log, LogType.Error, MethodInfo.GetCurrentMethod().Name, "An error occurred: " + ex.Message);
+                    getStateResult.IsSuccess = false;
+                }
+                finally
+                {
+                    mtx.ReleaseMutex();
+                    mtx.Dispose();
+                }
                 return getStateResult;
             });
 

@@ -56,8 +56,8 @@ namespace SilentMode
                 _host.SendTrackEvent(onOrOFf, "FunctionControl", SilentMode.SILENTMODE_REG_VALUE);
                 _host.StartLoadingAnimation(_pluginID);
 
-                NamedPipeClientStream cline_stream = new NamedPipeClientStream(".", "treadstone_qa_service", PipeDirection.InOut);
-                cline_stream.Connect();
+                using NamedPipeClientStream cline_stream = new NamedPipeClientStream(".", "treadstone_qa_service", PipeDirection.InOut);
+                cline_stream.Connect(3000);
                 long intput = 0;
                 intput = (((_radioBtn.IsChecked) ? 2 : 0) << 16) | 7;
                 var result = await Task.Run(() =>
@@ -85,6 +85,9 @@ namespace SilentMode
             }
             catch (Exception ex)
             {
+                _host.SetErrInfo(_pluginID, _host.GetStringByKey("MUI_RadioControlError"));
+                _host.ShowErrInfoUI(_pluginID);
+                _host.StopLoadingAnimation(_pluginID);
                 Log.LogWrite(_host.Log, LogType.FILE, MethodBase.GetCurrentMethod().Name, "An error occurred: " + ex.Message);
             }
         }
@@ -150,8 +153,8 @@ namespace SilentMode
                 if (Registry.CheckLM(QUICKACCESS_REG_PATH, REG_VALU_PLATFORM, (UInt32)PLATFORM.Notebook) != 1
                     && Registry.CheckLM(QUICKACCESS_REG_PATH, SILENTMODE_REG_VALUE, 0) == 1)
                 {
-                    NamedPipeClientStream cline_stream = new NamedPipeClientStream(".", "treadstone_qa_service", PipeDirection.InOut);
-                    cline_stream.Connect();
+                    using NamedPipeClientStream cline_stream = new NamedPipeClientStream(".", "treadstone_qa_service", PipeDirection.InOut);
+                    cline_stream.Connect(3000);
                     int intput = 0;
                     intput = 519;
                     var recv = await Task.Run(() =>
@@ -180,6 +183,7 @@ namespace SilentMode
             }
             catch (Exception ex)
             {
+                _host.StopLoadingAnimation(_pluginID);
                 Log.LogWrite(_host.Log, LogType.FILE, MethodBase.GetCurrentMethod().Name, "An error occurred: " + ex.Message);
             }
         }

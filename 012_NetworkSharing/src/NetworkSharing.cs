@@ -114,8 +114,8 @@ namespace NetworkSharing
             bool state = false;
             try
             {
-                NamedPipeClientStream client = new NamedPipeClientStream(".", @"treadstone_local_service", PipeDirection.InOut);
-                client.Connect();
+                using NamedPipeClientStream client = new NamedPipeClientStream(".", @"treadstone_local_service", PipeDirection.InOut);
+                client.Connect(3000);
                 SendCommandByNamedPipe(client, 1, 1, 0);
                 byte[] buffer = new byte[512];
                 client.Read(buffer, 0, buffer.Length);
@@ -169,8 +169,8 @@ namespace NetworkSharing
                 byte[] buffer = new byte[512];
                 buffer = await Task.Run(() =>
                 {
-                    NamedPipeClientStream client = new NamedPipeClientStream(".", _host.AdminAgentPipeName, PipeDirection.InOut);
-                    client.Connect();
+                    using NamedPipeClientStream client = new NamedPipeClientStream(".", _host.AdminAgentPipeName, PipeDirection.InOut);
+                    client.Connect(3000);
                     SendCommandByNamedPipe(client, (UInt32)IPCMethods.Command.CommandLUIDSWNpcInfo);
                     client.Read(buffer, 0, buffer.Length);
                     client.Close();
@@ -252,8 +252,8 @@ namespace NetworkSharing
                 byte[] buffer = new byte[1024 * 5];
                 buffer = await Task.Run(() =>
                 {
-                    NamedPipeClientStream client = new NamedPipeClientStream(".", _host.AdminAgentPipeName, PipeDirection.InOut);
-                    client.Connect();
+                    using NamedPipeClientStream client = new NamedPipeClientStream(".", _host.AdminAgentPipeName, PipeDirection.InOut);
+                    client.Connect(3000);
                     SendCommandByNamedPipe(client, (UInt32)IPCMethods.Command.CommandLUIDSWdevices);
                     client.Read(buffer, 0, buffer.Length);
                     client.Close();
@@ -316,6 +316,7 @@ namespace NetworkSharing
                     index = index + device_size;
                 }
                 List<DEVICEINFO_P> devInfoList = new List<DEVICEINFO_P>();
+                _isWiFiSupport = false;
                 // Order the device list.
                 foreach (DEVICEINFO device in device_info)
                 {
@@ -523,8 +524,8 @@ namespace NetworkSharing
                 byte[] buffer = new byte[512];
                 buffer = await Task.Run(() =>
                 {
-                    NamedPipeClientStream client = new NamedPipeClientStream(".", _host.AdminAgentPipeName, PipeDirection.InOut);
-                    client.Connect();
+                    using NamedPipeClientStream client = new NamedPipeClientStream(".", _host.AdminAgentPipeName, PipeDirection.InOut);
+                    client.Connect(3000);
                     SendCommandByNamedPipe(client, (UInt32)IPCMethods.Command.CommandLUIDSWstatus);
                     client.Read(buffer, 0, buffer.Length);
                     client.Close();
@@ -676,7 +677,7 @@ namespace NetworkSharing
                 _host.SendTrackEvent(cmd, "FunctionControl", "NetworkSharing");
 
                 //Enable hosted network
-                if (radioBtn.IsChecked && information_border.textbox_SSID.Text.Length < 1 || information_border.textbox_SSID.Text.Length > 32)
+                if (radioBtn.IsChecked && (information_border.textbox_SSID.Text.Length < 1 || information_border.textbox_SSID.Text.Length > 32))
                 {
                     radioBtn.IsChecked = false;
                     _host.SetErrInfo(_pluginID, _host.GetStringByKey("MUI_SSID_ErrorInfo"));
@@ -684,7 +685,7 @@ namespace NetworkSharing
                     _host.StopLoadingAnimation(_pluginID);
                     return;
                 }
-                if (radioBtn.IsChecked && information_border.textbox_PWD.Text.Length < 8 || information_border.textbox_PWD.Text.Length > 63)
+                if (radioBtn.IsChecked && (information_border.textbox_PWD.Text.Length < 8 || information_border.textbox_PWD.Text.Length > 63))
                 {
                     radioBtn.IsChecked = false;
                     _host.SetErrInfo(_pluginID, _host.GetStringByKey("MUI_Password_ErrorInfo"));
@@ -704,7 +705,7 @@ namespace NetworkSharing
                 long ret = await Task.Run(() =>
                 {
                     NamedPipeClientStream client = new NamedPipeClientStream(".", _host.AdminAgentPipeName, PipeDirection.InOut);
-                    client.Connect();
+                    client.Connect(3000);
                     if (state)
                     {
                         //set up the SSID and KEY
@@ -712,7 +713,7 @@ namespace NetworkSharing
                         client.WaitForPipeDrain();
                         client.Close();
                         client = new NamedPipeClientStream(".", _host.AdminAgentPipeName, PipeDirection.InOut);
-                        client.Connect();
+                        client.Connect(3000);
                     }
                     SendCommandByNamedPipe(client, (UInt32)IPCMethods.Command.CommandSetHostedNetWork, device_guid, state);
                     int index = 1;
@@ -732,6 +733,9 @@ namespace NetworkSharing
                 if (ret != 0)
                 {
                     radioBtn.IsChecked = !radioBtn.IsChecked;
+                    information_border.combobox_NetworkSharing.IsEnabled = !radioBtn.IsChecked;
+                    information_border.textbox_SSID.IsEnabled = !radioBtn.IsChecked;
+                    information_border.textbox_PWD.IsEnabled = !radioBtn.IsChecked;
                     _host.SetErrInfo(_pluginID, _host.GetStringByKey("MUI_RadioControlError"));
                     _host.ShowErrInfoUI(_pluginID);
                     Log.LogWrite(_host.Log, LogType.ERROR, "radioBtn_RadioChanged", "Failed to set Network Sharing status.");
@@ -758,8 +762,12 @@ namespace NetworkSharing
             }
             catch (Exception ex)
             {
+                information_border.combobox_NetworkSharing.IsEnabled = !_radioBtn.IsChecked;
+                information_border.textbox_SSID.IsEnabled = !_radioBtn.IsChecked;
+                information_border.textbox_PWD.IsEnabled = !_radioBtn.IsChecked;
                 _host.SetErrInfo(_pluginID, _host.GetStringByKey("MUI_RadioControlError"));
                 _host.ShowErrInfoUI(_pluginID);
+                _host.StopLoadingAnimation(_pluginID);
                 Log.LogWrite(_host.Log, LogType.ERROR, "radioBtn_RadioChanged", "An error occurred: " + ex.Message);
             }
         }
