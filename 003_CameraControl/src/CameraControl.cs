@@ -164,6 +164,7 @@ namespace CameraControl
             }
             catch (Exception ex)
             {
+                _host.StopLoadingAnimation(_pluginID);
                 _host.Log.LogWrite(LogType.ERROR, MethodBase.GetCurrentMethod().Name, "An error occurred: " + ex.Message);
             }
         }

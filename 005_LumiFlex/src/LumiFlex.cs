@@ -51,6 +51,7 @@ namespace LumiFlex
                 var radioBtn = (RadioButton)sender;
                 string statue = radioBtn.IsChecked ? "On" : "Off";
                 _host.SendTrackEvent(statue, "FunctionControl", "LumiFlex");
+                _host.HideErrInfoUI(_pluginID);
                 _host.StartLoadingAnimation(_pluginID);
                 int state = radioBtn.IsChecked ? 0x1 : 0x0;
                 bool rslt = false;
@@ -64,8 +65,8 @@ namespace LumiFlex
                         }
                         else
                         {
-                            var pipeClient = new NamedPipeClientStream(".", "treadstone_qa_service", PipeDirection.InOut);
-                            pipeClient.Connect();
+                            using var pipeClient = new NamedPipeClientStream(".", "treadstone_qa_service", PipeDirection.InOut);
+                            pipeClient.Connect(3000);
                             IPCMethods.SendCommandByNamedPipe(pipeClient, 0x11, @"plugins\LumiFlex\SunlightReading.exe", 0x71L);
                             pipeClient.Close();
                             rslt = true;
@@ -76,6 +77,12 @@ namespace LumiFlex
                     Thread.Sleep(0x64);
                     return rslt;
                 });
+                if (!rslt)
+                {
+                    radioBtn.IsChecked = !radioBtn.IsChecked;
+                    _host.SetErrInfo(_pluginID, _host.GetStringByKey("MUI_RadioControlError"));
+                    _host.ShowErrInfoUI(_pluginID);
+                }
                 _host.StopLoadingAnimation(_pluginID);
             }
             catch (Exception ex)

@@ -124,6 +124,8 @@ namespace CameraFlip
             }
             catch (Exception ex)
             {
+                _radioBtn.IsChecked = !_radioBtn.IsChecked;
+                _host.StopLoadingAnimation(_pluginID);
                 TsDotNetLib.Log.LogWrite(_host.Log, TsDotNetLib.LogType.ERROR, MethodBase.GetCurrentMethod().Name, "An error occurred: " + ex.Message);
             }
         }

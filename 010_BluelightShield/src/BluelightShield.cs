@@ -140,8 +140,8 @@ namespace BluelightShield
                 }
                 _host.SendTrackEvent(onoff, "FunctionControl", "BluelightShield, " + mode);
                 _host.StartLoadingAnimation(_pluginID);
-                NamedPipeClientStream qaPipe = new NamedPipeClientStream(".", _host.AdminAgentPipeName, PipeDirection.InOut);
-                qaPipe.Connect();
+                using NamedPipeClientStream qaPipe = new NamedPipeClientStream(".", _host.AdminAgentPipeName, PipeDirection.InOut);
+                qaPipe.Connect(3000);
                 uint featureState = GenerateFeatureState();
                 await Task.Run(() =>
                 {
@@ -155,6 +155,7 @@ namespace BluelightShield
             }
             catch (Exception ex)
             {
+                _host.StopLoadingAnimation(_pluginID);
                 Log.LogWrite(_host.Log, LogType.FileOnly, MethodBase.GetCurrentMethod().Name, "An error occurred: " + ex.Message);
             }
 

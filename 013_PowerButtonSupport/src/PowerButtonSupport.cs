@@ -131,10 +131,10 @@ namespace PowerButtonSupport
                 rslt = await Task.Run(() =>
                 {
                     // Create named pipe client stream.
-                    NamedPipeClientStream stream = new NamedPipeClientStream(".", "treadstone_qa_service", PipeDirection.InOut);
+                    using NamedPipeClientStream stream = new NamedPipeClientStream(".", "treadstone_qa_service", PipeDirection.InOut);
 
                     // Connection to the qa-service.
-                    stream.Connect();
+                    stream.Connect(3000);
 
                     IPCMethods.SendCommandByNamedPipe(stream, 17, new object[] { "ePowerButton_NB.exe", 113L });
 

@@ -121,20 +121,27 @@ namespace SwitchLock
                     uint ReturnLength = 0;
                     GetTokenInformation(currentIdentity.Token, TOKEN_INFORMATION_CLASS.TokenGroups, IntPtr.Zero, ReturnLength, out ReturnLength);
                     IntPtr Groups = Marshal.AllocHGlobal((int)ReturnLength);
-                    if (GetTokenInformation(currentIdentity.Token, TOKEN_INFORMATION_CLASS.TokenGroups, Groups, ReturnLength, out ReturnLength))
+                    try
                     {
-                        uint Count = (uint)Marshal.ReadInt32(Groups);
-                        IntPtr SIDAndAttributes = (IntPtr)(Groups.ToInt64() + Marshal.OffsetOf(typeof(TOKEN_GROUPS), "Groups").ToInt64());
-                        for (int i = 0; i < Count; i++)
+                        if (GetTokenInformation(currentIdentity.Token, TOKEN_INFORMATION_CLASS.TokenGroups, Groups, ReturnLength, out ReturnLength))
                         {
-                            SID_AND_ATTRIBUTES sidWithAttributes = (SID_AND_ATTRIBUTES)Marshal.PtrToStructure(SIDAndAttributes, typeof(SID_AND_ATTRIBUTES));
-                            string Sid = ConvertSidToStringSid(ref sidWithAttributes.Sid);
-                            if ((Sid.EndsWith("-514") && Sid.StartsWith("S-1-5-21")))
+                            uint Count = (uint)Marshal.ReadInt32(Groups);
+                            IntPtr SIDAndAttributes = (IntPtr)(Groups.ToInt64() + Marshal.OffsetOf(typeof(TOKEN_GROUPS), "Groups").ToInt64());
+                            for (int i = 0; i < Count; i++)
                             {
-                                return true;
+                                SID_AND_ATTRIBUTES sidWithAttributes = (SID_AND_ATTRIBUTES)Marshal.PtrToStructure(SIDAndAttributes, typeof(SID_AND_ATTRIBUTES));
+                                string Sid = ConvertSidToStringSid(ref sidWithAttributes.Sid);
+                                if ((Sid.EndsWith("-514") && Sid.StartsWith("S-1-5-21")))
+                                {
+                                    return true;
+                                }
+                                SIDAndAttributes = (IntPtr)(SIDAndAttributes.ToInt64() + Marshal.SizeOf(typeof(SID_AND_ATTRIBUTES)));
                             }
-                            SIDAndAttributes = (IntPtr)(SIDAndAttributes.ToInt64() + Marshal.SizeOf(typeof(SID_AND_ATTRIBUTES)));
                         }
+                    }
+                    finally
+                    {
+                        Marshal.FreeHGlobal(Groups);
                     }
                 }
                 return false;

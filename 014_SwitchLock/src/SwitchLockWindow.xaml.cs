@@ -74,18 +74,25 @@ namespace SwitchLock
             Border_Loading.Visibility = Visibility.Visible;
             Loading_Namepipe.Start();
 
-            NamedPipeClientStream client = new NamedPipeClientStream(".", "treadstone_qa_service", System.IO.Pipes.PipeDirection.InOut);
-            client.Connect();
-            Task<bool> worker = Task.Run(() =>
+            using NamedPipeClientStream client = new NamedPipeClientStream(".", "treadstone_qa_service", System.IO.Pipes.PipeDirection.InOut);
+            try
             {
-                IPCMethods.SendCommandByNamedPipe(client, 12, new object[] { 1 });
-                client.WaitForPipeDrain();
-                byte[] InputBuf = new byte[8];
-                client.Read(InputBuf, 0, InputBuf.Length);
-                return Convert.ToBoolean(InputBuf[5]);
-            });
+                client.Connect(3000);
+                Task<bool> worker = Task.Run(() =>
+                {
+                    IPCMethods.SendCommandByNamedPipe(client, 12, new object[] { 1 });
+                    client.WaitForPipeDrain();
+                    byte[] InputBuf = new byte[8];
+                    client.Read(InputBuf, 0, InputBuf.Length);
+                    return Convert.ToBoolean(InputBuf[5]);
+                });
 
-            rslt = await worker;
+                rslt = await worker;
+            }
+            catch (Exception)
+            {
+                rslt = false;
+            }
             client.Close();
 
             InformationDialog dialog;

@@ -63,7 +63,7 @@ namespace WirelessControl
                 using (var pipeClient = new NamedPipeClientStream(".", "treadstone_local_service",
                                                                  PipeDirection.InOut))
                 {
-                    pipeClient.Connect();
+                    pipeClient.Connect(3000);
 
                     // Write a command to get radio state
                     IPCMethods.SendCommandByNamedPipe(pipeClient, 1, (int)_radio_class, 0);
@@ -168,7 +168,7 @@ namespace WirelessControl
                                                                                     PipeDirection.InOut)
                                               )
                                        {
-                                           pipeClient.Connect();
+                                           pipeClient.Connect(3000);
 
                                            // Write a command to set radio state
                                            IPCMethods.SendCommandByNamedPipe(pipeClient, 1, (int)_radio_class, 1, state ? 0 : 1);
