@@ -4,7 +4,8 @@
 //       client builds it with; an empty file with no body), else ALURC: 401 for a wrong code or 404 for a missing
 //       file, and no body;
 //   POST <path>  by saving the body to <folder>/<path>, answered ALURC: 0.
-// The client reaches it through a proxy setting, so a request line may carry the whole URL.
+// The client reaches it through a proxy setting, so a request line may carry the whole URL, and each reply closes
+// the connection by both headers (Mono keeps a proxy's connection open unless Proxy-Connection says close).
 // Usage: UpdateServer <folder> <port>
 using System;
 using System.Collections.Generic;
@@ -173,7 +174,7 @@ namespace UpdateServer
         private static void Reply(Stream stream, string alurc, byte[] gzipBody)
         {
             string head = "HTTP/1.1 200 OK\r\nALURC: " + alurc + "\r\nContent-Length: " + (gzipBody?.Length ?? 0) + "\r\n"
-                + (gzipBody != null ? "Content-Encoding: gzip\r\n" : "") + "Connection: close\r\n\r\n";
+                + (gzipBody != null ? "Content-Encoding: gzip\r\n" : "") + "Connection: close\r\nProxy-Connection: close\r\n\r\n";
             Write(stream, Encoding.ASCII.GetBytes(head));
             if (gzipBody != null)
             {
