@@ -110,7 +110,7 @@ namespace BluelightShield
         {
             switch (msg)
             {
-                case 32770u:
+                case 0x8002u:
                     {
                         int pluginState = Registry.CheckLM(_host.QuickAccessRegPath, "BluelightState", 0);
                         _radioBtn.IsChecked = (pluginState & 1) == 1;

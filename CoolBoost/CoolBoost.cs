@@ -70,11 +70,11 @@ namespace CoolBoost
 
         public void ProcessMessage(IntPtr hwnd, uint msg, IntPtr wParam, IntPtr lParam)
         {
-            const int workerWAKEUP = 0x8002;
+            const int UICMD_REFRESH_CONTROLS = 0x8002;
 
             switch (msg)
             {
-                case workerWAKEUP:
+                case UICMD_REFRESH_CONTROLS:
                     {
                         InitialUIState();
                     }

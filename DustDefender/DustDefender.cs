@@ -157,14 +157,14 @@ namespace DustDefender
 
         public void ProcessMessage(IntPtr hwnd, uint msg, IntPtr wParam, IntPtr lParam)
         {
-            if (msg == 32770u || msg == 32777u)
+            if (msg == 0x8002u || msg == 0x8009u)
             {
                 InitialUIState();
                 return;
             }
-            if (msg == 32776u)
+            if (msg == 0x8008u)
             {
-                FanTableState.Type = 32776;
+                FanTableState.Type = 0x8008;
                 FanTableState.State = lParam.ToInt64() != 0;
                 FanTableStateChanged();
             }
@@ -301,7 +301,7 @@ namespace DustDefender
         {
             try
             {
-                if (!IPCMethods.SendCommandByWindowMessage(null, "DustDefender ", 32778u, 0u, 0))
+                if (!IPCMethods.SendCommandByWindowMessage(null, "DustDefender ", 0x800Au, 0u, 0))
                 {
                     Process.Start(AppDomain.CurrentDomain.BaseDirectory + "\\plugins\\DustDefender\\DustDefenderClean.exe");
                 }

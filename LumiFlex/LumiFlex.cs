@@ -67,7 +67,7 @@ namespace LumiFlex
                         {
                             using var pipeClient = new NamedPipeClientStream(".", "treadstone_qa_service", PipeDirection.InOut);
                             pipeClient.Connect(3000);
-                            IPCMethods.SendCommandByNamedPipe(pipeClient, 0x11, @"plugins\LumiFlex\SunlightReading.exe", 0x71L);
+                            IPCMethods.SendCommandByNamedPipe(pipeClient, (uint)IPCAction.LaunchProcess, @"plugins\LumiFlex\SunlightReading.exe", 0x71L);
                             pipeClient.Close();
                             rslt = true;
                         }

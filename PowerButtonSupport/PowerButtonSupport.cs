@@ -136,7 +136,7 @@ namespace PowerButtonSupport
                     // Connection to the qa-service.
                     stream.Connect(3000);
 
-                    IPCMethods.SendCommandByNamedPipe(stream, 17, new object[] { "ePowerButton_NB.exe", 113L });
+                    IPCMethods.SendCommandByNamedPipe(stream, (uint)IPCAction.LaunchProcess, new object[] { "ePowerButton_NB.exe", 113L });
 
                     // Close the stream.
                     stream.Close();

@@ -140,7 +140,7 @@ namespace SwitchLock
                         using var npipeClient = new NamedPipeClientStream(".", "treadstone_qa_service", PipeDirection.InOut);
                         npipeClient.Connect(3000);
 
-                        IPCMethods.SendCommandByNamedPipe(npipeClient, (int)IPCAction.InvokePlugin, subcmd);
+                        IPCMethods.SendCommandByNamedPipe(npipeClient, (uint)IPCAction.InvokePlugin, subcmd);
                         npipeClient.WaitForPipeDrain();
                         byte[] bytesRead = new byte[6];
                         npipeClient.Read(bytesRead, 0, bytesRead.Length);
@@ -175,11 +175,11 @@ namespace SwitchLock
                         npipeClient.Connect(3000);
                         if (_radioBtn.IsChecked)
                         {
-                            IPCMethods.SendCommandByNamedPipe(npipeClient, (int)IPCAction.LaunchProcess, @"Plugins\SwitchLock\SwitchLockWindow.exe", (long)NotificatorMsgID.NID_SWITCHLOCK_CHANGE, "-msg check");
+                            IPCMethods.SendCommandByNamedPipe(npipeClient, (uint)IPCAction.LaunchProcess, @"Plugins\SwitchLock\SwitchLockWindow.exe", (long)NotificatorMsgID.NID_SWITCHLOCK_CHANGE, "-msg check");
                         }
                         else
                         {
-                            IPCMethods.SendCommandByNamedPipe(npipeClient, (int)IPCAction.LaunchProcess, @"Plugins\SwitchLock\SwitchLockWindow.exe", (long)NotificatorMsgID.NID_SWITCHLOCK_CHANGE, "-msg warning");
+                            IPCMethods.SendCommandByNamedPipe(npipeClient, (uint)IPCAction.LaunchProcess, @"Plugins\SwitchLock\SwitchLockWindow.exe", (long)NotificatorMsgID.NID_SWITCHLOCK_CHANGE, "-msg warning");
                         }
                         npipeClient.Close();
                     }
@@ -297,7 +297,7 @@ namespace SwitchLock
                     using var npipeClient = new NamedPipeClientStream(".", "treadstone_qa_service", PipeDirection.InOut);
                     npipeClient.Connect(3000);
 
-                    IPCMethods.SendCommandByNamedPipe(npipeClient, (int)IPCAction.InvokePlugin, 4);
+                    IPCMethods.SendCommandByNamedPipe(npipeClient, (uint)IPCAction.InvokePlugin, 4);
                     npipeClient.WaitForPipeDrain();
                     byte[] bytesRead = new byte[19];
                     npipeClient.Read(bytesRead, 0, bytesRead.Length);

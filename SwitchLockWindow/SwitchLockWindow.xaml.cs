@@ -80,7 +80,7 @@ namespace SwitchLock
                 client.Connect(3000);
                 Task<bool> worker = Task.Run(() =>
                 {
-                    IPCMethods.SendCommandByNamedPipe(client, 12, new object[] { 1 });
+                    IPCMethods.SendCommandByNamedPipe(client, (uint)IPCAction.InvokePlugin, new object[] { 1 });
                     client.WaitForPipeDrain();
                     byte[] InputBuf = new byte[8];
                     client.Read(InputBuf, 0, InputBuf.Length);

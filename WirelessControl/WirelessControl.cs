@@ -153,7 +153,7 @@ namespace WirelessControl
                 {
                     // Notify other QA plugins that radio is getting off
 
-                    IPCMethods.SendCommandByWindowMessage(null, "Quick Access ", 0x8005,
+                    IPCMethods.SendCommandByWindowMessage(null, "Quick Access ", IPCMethods.UICMD_RADIO_STATUS_CHANGE,
                                                           (uint)_radio_class, 1);
                 }
 

@@ -22,11 +22,9 @@ namespace WirelessControl3G
 
         public override void ProcessMessagePlugin(IntPtr hwnd, uint msg, IntPtr wParam, IntPtr lParam)
         {
-            const int WM_TSMANAGERMESSAGE = 0x8005;
-
             switch (msg)
             {
-                case WM_TSMANAGERMESSAGE:
+                case IPCMethods.UICMD_RADIO_STATUS_CHANGE:
 
                     // hide any error messages
                     _host.HideErrInfoUI(_pluginID);
