@@ -37,22 +37,22 @@ namespace BluelightShield
             _radioBtn.RadioChanged += radioBtn_RadioChanged;
             _host.SetPluginControllerUI(_pluginID, _radioBtn);
 
-            ComboBoxItem stratomUV = new ComboBoxItem()
+            ComboBoxItem lowReduction = new ComboBoxItem()
             {
                 Content = _host.GetStringByKey("MUI_BlueLight_LowReduction"),
                 Tag = "0"
             };
-            ComboBoxItem stratomPro = new ComboBoxItem()
+            ComboBoxItem mediumReduction = new ComboBoxItem()
             {
                 Content = _host.GetStringByKey("MUI_BlueLight_MediumReduction"),
                 Tag = "1"
             };
-            ComboBoxItem stratomCog = new ComboBoxItem()
+            ComboBoxItem highReduction = new ComboBoxItem()
             {
                 Content = _host.GetStringByKey("MUI_BlueLight_HighReduction"),
                 Tag = "2"
             };
-            ComboBoxItem longHour = new ComboBoxItem()
+            ComboBoxItem longHourMode = new ComboBoxItem()
             {
                 Content = _host.GetStringByKey("MUI_BlueLight_LongHourMode"),
                 Tag = "3"
@@ -64,10 +64,10 @@ namespace BluelightShield
                 Style = (Style)_host.ResourceDict["QAComboBox"]
             };
 
-            _combobox.Items.Add(stratomUV);
-            _combobox.Items.Add(stratomPro);
-            _combobox.Items.Add(stratomCog);
-            _combobox.Items.Add(longHour);
+            _combobox.Items.Add(lowReduction);
+            _combobox.Items.Add(mediumReduction);
+            _combobox.Items.Add(highReduction);
+            _combobox.Items.Add(longHourMode);
 
             _combobox.VerticalAlignment = VerticalAlignment.Center;
             _combobox.SelectedValuePath = "Tag";
@@ -140,17 +140,17 @@ namespace BluelightShield
                 }
                 _host.SendTrackEvent(onoff, "FunctionControl", "BluelightShield, " + mode);
                 _host.StartLoadingAnimation(_pluginID);
-                using NamedPipeClientStream qaPipe = new NamedPipeClientStream(".", _host.AdminAgentPipeName, PipeDirection.InOut);
-                qaPipe.Connect(3000);
+                using NamedPipeClientStream adminAgentPipe = new NamedPipeClientStream(".", _host.AdminAgentPipeName, PipeDirection.InOut);
+                adminAgentPipe.Connect(3000);
                 uint featureState = GenerateFeatureState();
                 await Task.Run(() =>
                 {
-                    IPCMethods.SendCommandByNamedPipe(qaPipe, 7, featureState);
-                    qaPipe.WaitForPipeDrain();
+                    IPCMethods.SendCommandByNamedPipe(adminAgentPipe, 7, featureState);
+                    adminAgentPipe.WaitForPipeDrain();
                     Thread.Sleep(100);
                     return true;
                 });
-                qaPipe.Close();
+                adminAgentPipe.Close();
                 _host.StopLoadingAnimation(_pluginID);
             }
             catch (Exception ex)

@@ -53,22 +53,22 @@ namespace CameraControl
             funcLabel.Text = _host.GetStringByKey("MUI_SelectFuncBelow");
 
             // Function dropdown — QA-styled ComboBox
-            ComboBox fucnComboBox = new ComboBox();
-            fucnComboBox.Margin = new Thickness(0, 12, 0, 0);
-            fucnComboBox.Style = (Style)_host.ResourceDict["QAComboBox"];
+            ComboBox funcComboBox = new ComboBox();
+            funcComboBox.Margin = new Thickness(0, 12, 0, 0);
+            funcComboBox.Style = (Style)_host.ResourceDict["QAComboBox"];
+            ComboBoxItem rotateItem = new ComboBoxItem();
+            rotateItem.Content = _host.GetStringByKey("MUI_CameraControl_RotateCamera");
+            rotateItem.Tag = 0;
             ComboBoxItem flipItem = new ComboBoxItem();
-            flipItem.Content = _host.GetStringByKey("MUI_CameraControl_RotateCamera");
-            flipItem.Tag = 0;
-            ComboBoxItem hvrItem = new ComboBoxItem();
-            hvrItem.Content = _host.GetStringByKey("MUI_CameraControl_FlipCamera");
-            hvrItem.Tag = 1;
-            fucnComboBox.Items.Add(flipItem);
-            fucnComboBox.Items.Add(hvrItem);
-            fucnComboBox.VerticalAlignment = VerticalAlignment.Center;
-            fucnComboBox.SelectedValuePath = "Tag";
-            fucnComboBox.SelectedIndex = 0;
-            fucnComboBox.Focusable = false;
-            fucnComboBox.SelectionChanged += fucnComboBox_SelectionChanged;
+            flipItem.Content = _host.GetStringByKey("MUI_CameraControl_FlipCamera");
+            flipItem.Tag = 1;
+            funcComboBox.Items.Add(rotateItem);
+            funcComboBox.Items.Add(flipItem);
+            funcComboBox.VerticalAlignment = VerticalAlignment.Center;
+            funcComboBox.SelectedValuePath = "Tag";
+            funcComboBox.SelectedIndex = 0;
+            funcComboBox.Focusable = false;
+            funcComboBox.SelectionChanged += funcComboBox_SelectionChanged;
 
             // Shortcut label
             TextBlock keyLabel = new TextBlock();
@@ -89,7 +89,7 @@ namespace CameraControl
             _shortcutTextBox.Text = "Ctrl + F2";
 
             panel.Children.Add(funcLabel);
-            panel.Children.Add(fucnComboBox);
+            panel.Children.Add(funcComboBox);
             panel.Children.Add(keyLabel);
             panel.Children.Add(_shortcutTextBox);
 
@@ -169,7 +169,7 @@ namespace CameraControl
             }
         }
 
-        private void fucnComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        private void funcComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             ComboBox combo = (ComboBox)sender;
             if ((int)combo.SelectedValue == 0)

@@ -37,11 +37,11 @@ namespace CoolBoost
             string BIOS_Version = TsDotNetLib.Registry.GetStringLM(_host.QuickAccessRegPath,REG_VALUE_BIOS_VERSION);
             if (BIOS_Version!=null)
             {
-                string[] bios_verions = BIOS_Version.Split('.');
-                if (bios_verions.Length == 2)
+                string[] bios_versions = BIOS_Version.Split('.');
+                if (bios_versions.Length == 2)
                 {
-                    int major_version = int.Parse(bios_verions[0]);
-                    int minor_version = int.Parse(bios_verions[1]);
+                    int major_version = int.Parse(bios_versions[0]);
+                    int minor_version = int.Parse(bios_versions[1]);
                     if (major_version>2)
                     {
                         is_bios_larger_equal_2_62 = true;
@@ -94,19 +94,19 @@ namespace CoolBoost
                 _host.SendTrackEvent(track_value, "FunctionControl", COOLBOOST_REG_VALUE);
 
                 _host.StartLoadingAnimation(_pluginID);
-                using NamedPipeClientStream cline_stream = new NamedPipeClientStream(".", "treadstone_qa_service", PipeDirection.InOut);
+                using NamedPipeClientStream client_stream = new NamedPipeClientStream(".", "treadstone_qa_service", PipeDirection.InOut);
 
-                cline_stream.Connect(3000);
+                client_stream.Connect(3000);
                 if (is_bios_larger_equal_2_62)
                 {
                     try
                     {              
                         long input_auto = 0x00410009;
                         int result_auto = await Task<int>.Run(() => {
-                            IPCMethods.SendCommandByNamedPipe(cline_stream, 20, input_auto);
-                            cline_stream.WaitForPipeDrain();
+                            IPCMethods.SendCommandByNamedPipe(client_stream, 20, input_auto);
+                            client_stream.WaitForPipeDrain();
                             byte[] bytes = new byte[9];
-                            cline_stream.Read(bytes, 0, bytes.Length);
+                            client_stream.Read(bytes, 0, bytes.Length);
                             return BitConverter.ToInt32(bytes, 5);
                         });
                         if ((result_auto & 0xFF) != 0)
@@ -130,13 +130,13 @@ namespace CoolBoost
                         
                 }
 
-                long intput = 0;
-                intput = ((UInt32)0x07) | (((UInt32)(_radioBtn.IsChecked ? 1 : 0)) << 16);
+                long input = 0;
+                input = ((UInt32)0x07) | (((UInt32)(_radioBtn.IsChecked ? 1 : 0)) << 16);
                 int result = await Task<int>.Run(() => {
-                    IPCMethods.SendCommandByNamedPipe(cline_stream, 13, intput);
-                    cline_stream.WaitForPipeDrain();
+                    IPCMethods.SendCommandByNamedPipe(client_stream, 13, input);
+                    client_stream.WaitForPipeDrain();
                     byte[] bytes = new byte[9];
-                    cline_stream.Read(bytes, 0, bytes.Length);
+                    client_stream.Read(bytes, 0, bytes.Length);
                     System.Threading.Thread.Sleep(1000);
                     return BitConverter.ToInt32(bytes, 5);
                 });
@@ -145,7 +145,7 @@ namespace CoolBoost
                     _host.SetErrInfo(_pluginID, _host.GetStringByKey("MUI_RadioControlError"));
                     _host.ShowErrInfoUI(_pluginID);
                 }
-                cline_stream.Close();
+                client_stream.Close();
                 _host.StopLoadingAnimation(_pluginID);
 
             }
@@ -248,18 +248,18 @@ namespace CoolBoost
                 long RadioOffset;
                 if ((TsDotNetLib.Registry.CheckLM(QUICKACCESS_REG_PATH, REG_VALU_PLATFORM, (uint)PLATFORM.Notebook) == 1) == false&&TsDotNetLib.Registry.CheckLM(QUICKACCESS_REG_PATH, COOLBOOST_REG_VALUE, 0) == 1)
                 {
-                    using NamedPipeClientStream cline_stream = new NamedPipeClientStream(".", "treadstone_qa_service", PipeDirection.InOut);
-                    cline_stream.Connect(3000);
+                    using NamedPipeClientStream client_stream = new NamedPipeClientStream(".", "treadstone_qa_service", PipeDirection.InOut);
+                    client_stream.Connect(3000);
 
-                    int intput = 0;
-                    intput = 519;
+                    int input = 0;
+                    input = 519;
 
                     long key_return = await Task<long>.Run(() => {
-                        IPCMethods.SendCommandByNamedPipe(cline_stream, 14, intput);
+                        IPCMethods.SendCommandByNamedPipe(client_stream, 14, input);
 
-                        cline_stream.WaitForPipeDrain();
+                        client_stream.WaitForPipeDrain();
                         byte[] bytes = new byte[13];
-                        cline_stream.Read(bytes, 0, bytes.Length);
+                        client_stream.Read(bytes, 0, bytes.Length);
 
                         return BitConverter.ToInt64(bytes, 5);
                     });
@@ -274,7 +274,7 @@ namespace CoolBoost
                         _host.SetErrInfo(_pluginID, _host.GetStringByKey("MUI_RadioControlError"));
                         _host.ShowErrInfoUI(_pluginID);
                     }
-                    cline_stream.Close();
+                    client_stream.Close();
                 }
                 _host.StopLoadingAnimation(_pluginID);
 

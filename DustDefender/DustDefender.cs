@@ -245,36 +245,36 @@ namespace DustDefender
                 FanTableState.State = true;
                 FanTableStateChanged();
 
-                using NamedPipeClientStream cline_stream = new NamedPipeClientStream(".", _host.AdminAgentPipeName, PipeDirection.InOut);
-                cline_stream.Connect(3000);
+                using NamedPipeClientStream client_stream = new NamedPipeClientStream(".", _host.AdminAgentPipeName, PipeDirection.InOut);
+                client_stream.Connect(3000);
                 int result = 0;
                 result = await Task.Run(() =>
                 {
-                    IPCMethods.SendCommandByNamedPipe(cline_stream, 8, 0, 0);
-                    cline_stream.WaitForPipeDrain();
+                    IPCMethods.SendCommandByNamedPipe(client_stream, 8, 0, 0);
+                    client_stream.WaitForPipeDrain();
                     Thread.Sleep(100);
                     return 0;
                 });
-                cline_stream.Close();
+                client_stream.Close();
 
                 using NamedPipeClientStream qa_stream = new NamedPipeClientStream(".", "treadstone_qa_service", PipeDirection.InOut);
                 qa_stream.Connect(3000);
-                long intput = 0;
+                long input = 0;
                 if (is_bios_larger_equal_2_62)
                 {
-                    intput = 263;
+                    input = 263;
                 }
                 else
                 {
-                    intput = 65799;
+                    input = 65799;
                 }
                 Task<int> task = Task.Run(() =>
                 {
-                    IPCMethods.SendCommandByNamedPipe(qa_stream, 13, intput);
+                    IPCMethods.SendCommandByNamedPipe(qa_stream, 13, input);
                     qa_stream.WaitForPipeDrain();
-                    Byte[] byte_cline_buffer = new byte[sizeof(Int32) + (sizeof(Byte) * 5)]; //size: header + "result"
-                    qa_stream.Read(byte_cline_buffer, 0, byte_cline_buffer.Length);
-                    return BitConverter.ToInt32(byte_cline_buffer, 5); //index of 1st response byte in byte_cline_buffer, size: header
+                    Byte[] byte_client_buffer = new byte[sizeof(Int32) + (sizeof(Byte) * 5)]; //size: header + "result"
+                    qa_stream.Read(byte_client_buffer, 0, byte_client_buffer.Length);
+                    return BitConverter.ToInt32(byte_client_buffer, 5); //index of 1st response byte in byte_client_buffer, size: header
                 });
                 result = await task;
                 if ((result & 0xff) != 0) // 0 : no error; else : error
@@ -364,18 +364,18 @@ namespace DustDefender
                 if ((Registry.CheckLM(QUICKACCESS_REG_PATH, REG_VALU_PLATFORM, 0) != (int)PLATFORM.Desktop) &&
                     (Registry.CheckLM(QUICKACCESS_REG_PATH, DUSTDEFENDER_REG_VALUE, 0) == 1))
                 {
-                    using NamedPipeClientStream cline_stream = new NamedPipeClientStream(".", "treadstone_qa_service", PipeDirection.InOut);
-                    cline_stream.Connect(3000);
+                    using NamedPipeClientStream client_stream = new NamedPipeClientStream(".", "treadstone_qa_service", PipeDirection.InOut);
+                    client_stream.Connect(3000);
 
-                    int intput = 0;
-                    intput = 775;
+                    int input = 0;
+                    input = 775;
                     Task<Int64> task = Task.Run(() =>
                     {
-                        IPCMethods.SendCommandByNamedPipe(cline_stream, 14, intput);
-                        cline_stream.WaitForPipeDrain();
-                        Byte[] byte_cline_buffer = new byte[sizeof(Int64) + (sizeof(Byte) * 5)]; //size: header + "result"
-                        cline_stream.Read(byte_cline_buffer, 0, byte_cline_buffer.Length);
-                        return BitConverter.ToInt64(byte_cline_buffer, 5); //index of 1st response byte in byte_cline_buffer, size: header
+                        IPCMethods.SendCommandByNamedPipe(client_stream, 14, input);
+                        client_stream.WaitForPipeDrain();
+                        Byte[] byte_client_buffer = new byte[sizeof(Int64) + (sizeof(Byte) * 5)]; //size: header + "result"
+                        client_stream.Read(byte_client_buffer, 0, byte_client_buffer.Length);
+                        return BitConverter.ToInt64(byte_client_buffer, 5); //index of 1st response byte in byte_client_buffer, size: header
                     });
                     UInt64 res_p1 = 0;
                     Int64 POWER_res = await task;
@@ -400,7 +400,7 @@ namespace DustDefender
                             }
                         }
                     }
-                    cline_stream.Close();
+                    client_stream.Close();
                 }
             }
             catch (Exception ex)

@@ -49,8 +49,8 @@ namespace LumiFlex
             try
             {
                 var radioBtn = (RadioButton)sender;
-                string statue = radioBtn.IsChecked ? "On" : "Off";
-                _host.SendTrackEvent(statue, "FunctionControl", "LumiFlex");
+                string status = radioBtn.IsChecked ? "On" : "Off";
+                _host.SendTrackEvent(status, "FunctionControl", "LumiFlex");
                 _host.HideErrInfoUI(_pluginID);
                 _host.StartLoadingAnimation(_pluginID);
                 int state = radioBtn.IsChecked ? 0x1 : 0x0;

@@ -181,28 +181,28 @@ namespace NetworkSharing
                 Array.Copy(buffer, index, data_type1, 0, 4);
                 int size_success = BitConverter.ToInt32(data_type1, 0);
                 index += 4;
-                byte[] get_ssid = new byte[size_success];
-                Array.Copy(buffer, index, get_ssid, 0, size_success);
-                int size_ssid = BitConverter.ToInt32(get_ssid, 0);
+                byte[] get_success = new byte[size_success];
+                Array.Copy(buffer, index, get_success, 0, size_success);
+                int success = BitConverter.ToInt32(get_success, 0);
                 index += size_success;
                 //get ssid
                 byte[] data_type2 = new byte[4];
                 Array.Copy(buffer, index, data_type2, 0, 4);
-                int size_key = BitConverter.ToInt32(data_type2, 0);
+                int size_ssid = BitConverter.ToInt32(data_type2, 0);
                 index += 4;
-                byte[] Get_Key_Data = new byte[size_key];
-                Array.Copy(buffer, index, Get_Key_Data, 0, size_key);
-                var ssid = Encoding.Unicode.GetString(Get_Key_Data);
-                index += size_key;
+                byte[] get_ssid = new byte[size_ssid];
+                Array.Copy(buffer, index, get_ssid, 0, size_ssid);
+                var ssid = Encoding.Unicode.GetString(get_ssid);
+                index += size_ssid;
                 //get key
                 byte[] data_type3 = new byte[4];
                 Array.Copy(buffer, index, data_type3, 0, 4);
-                int size_key2 = BitConverter.ToInt32(data_type3, 0);
+                int size_key = BitConverter.ToInt32(data_type3, 0);
                 index += 4;
-                byte[] get_key = new byte[size_key2];
-                Array.Copy(buffer, index, get_key, 0, size_key2);
+                byte[] get_key = new byte[size_key];
+                Array.Copy(buffer, index, get_key, 0, size_key);
                 var key = Encoding.Unicode.GetString(get_key);
-                index += size_key2;
+                index += size_key;
                 //set up UI Data
                 if (information_border.Dispatcher.CheckAccess())
                 {

@@ -52,22 +52,22 @@ namespace SilentMode
             {
                 _host.HideErrInfoUI(_pluginID); // Clear error message 
 
-                var onOrOFf = ((RadioButton)sender).IsChecked ? "On" : "Off";
-                _host.SendTrackEvent(onOrOFf, "FunctionControl", SilentMode.SILENTMODE_REG_VALUE);
+                var onOrOff = ((RadioButton)sender).IsChecked ? "On" : "Off";
+                _host.SendTrackEvent(onOrOff, "FunctionControl", SilentMode.SILENTMODE_REG_VALUE);
                 _host.StartLoadingAnimation(_pluginID);
 
-                using NamedPipeClientStream cline_stream = new NamedPipeClientStream(".", "treadstone_qa_service", PipeDirection.InOut);
-                cline_stream.Connect(3000);
-                long intput = 0;
-                intput = (((_radioBtn.IsChecked) ? 2 : 0) << 16) | 7;
+                using NamedPipeClientStream client_stream = new NamedPipeClientStream(".", "treadstone_qa_service", PipeDirection.InOut);
+                client_stream.Connect(3000);
+                long input = 0;
+                input = (((_radioBtn.IsChecked) ? 2 : 0) << 16) | 7;
                 var result = await Task.Run(() =>
                 {
 
 
-                    IPCMethods.SendCommandByNamedPipe(cline_stream, 13, intput);
-                    cline_stream.WaitForPipeDrain();
+                    IPCMethods.SendCommandByNamedPipe(client_stream, 13, input);
+                    client_stream.WaitForPipeDrain();
                     byte[] buffer = new byte[9];
-                    cline_stream.Read(buffer, 0, buffer.Length);
+                    client_stream.Read(buffer, 0, buffer.Length);
                     Thread.Sleep(1000);
                     return BitConverter.ToInt32(buffer, 5);
                 });
@@ -76,7 +76,7 @@ namespace SilentMode
                     _host.SetErrInfo(_pluginID, _host.GetStringByKey("MUI_RadioControlError"));
                     _host.ShowErrInfoUI(_pluginID);
                 }
-                cline_stream.Close();
+                client_stream.Close();
 
                 _host.StopLoadingAnimation(_pluginID);
 
@@ -153,16 +153,16 @@ namespace SilentMode
                 if (Registry.CheckLM(QUICKACCESS_REG_PATH, REG_VALU_PLATFORM, (UInt32)PLATFORM.Notebook) != 1
                     && Registry.CheckLM(QUICKACCESS_REG_PATH, SILENTMODE_REG_VALUE, 0) == 1)
                 {
-                    using NamedPipeClientStream cline_stream = new NamedPipeClientStream(".", "treadstone_qa_service", PipeDirection.InOut);
-                    cline_stream.Connect(3000);
-                    int intput = 0;
-                    intput = 519;
+                    using NamedPipeClientStream client_stream = new NamedPipeClientStream(".", "treadstone_qa_service", PipeDirection.InOut);
+                    client_stream.Connect(3000);
+                    int input = 0;
+                    input = 519;
                     var recv = await Task.Run(() =>
                     {
-                        IPCMethods.SendCommandByNamedPipe(cline_stream, 14, intput);
-                        cline_stream.WaitForPipeDrain();
+                        IPCMethods.SendCommandByNamedPipe(client_stream, 14, input);
+                        client_stream.WaitForPipeDrain();
                         byte[] buffer = new byte[13];
-                        cline_stream.Read(buffer, 0, buffer.Length);
+                        client_stream.Read(buffer, 0, buffer.Length);
                         return BitConverter.ToInt64(buffer, 5);
                     });
                     Int64 result = 0;
@@ -177,7 +177,7 @@ namespace SilentMode
                         _host.SetErrInfo(_pluginID, _host.GetStringByKey("MUI_RadioControlError"));
                         _host.ShowErrInfoUI(_pluginID);
                     }
-                    cline_stream.Close();
+                    client_stream.Close();
                 }
                 _host.StopLoadingAnimation(_pluginID);
             }

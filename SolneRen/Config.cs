@@ -15,7 +15,7 @@ namespace SolneRen
 {
     class Config
     {
-        public const int TotoalFileds = 17;
+        public const int TotalFields = 17;
         private static RegistryKey AHKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Alririo\SolneRen");
         private static string UAT_VALUE = "UAT";
 
@@ -212,7 +212,7 @@ namespace SolneRen
                 {
                     sCulture_F = "it-IT"; sCulture_T = "IT";
                 }
-                else if (_prilang == TotoalFileds)
+                else if (_prilang == 17)
                 {
                     sCulture_F = "ja-JP"; sCulture_T = "JA";
                 }
@@ -1062,7 +1062,7 @@ namespace SolneRen
         }//history
         public string[] FindLastInHistory(ref string[] _saItemToFind)
         {
-            string[] saRet = new string[TotoalFileds];
+            string[] saRet = new string[TotalFields];
             for (int i = 0; i < g_al_HistoryRecords.Count; i++)
             {
                 string[] saItem = ((HistoryRec)g_al_HistoryRecords[i]).m_saNodeInfo;
