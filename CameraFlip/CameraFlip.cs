@@ -33,7 +33,7 @@ namespace CameraFlip
             int State = TsDotNetLib.Registry.CheckLM(_host.QuickAccessRegPath, "CameraFlipState", 0u);
 
             _radioBtn = _host.CreateQaStyleRadioButton();
-            _radioBtn.IsChecked = State == 1 ? true : false;
+            _radioBtn.IsChecked = State == 1;
             _radioBtn.RadioChanged += radioBtn_RadioChanged;
             _host.SetPluginControllerUI(_pluginID, _radioBtn);
 
@@ -109,7 +109,7 @@ namespace CameraFlip
 
                 _host.StartLoadingAnimation(_pluginID);
 
-                uint state = radioBtn.IsChecked?(uint)1:(uint)0;
+                uint state = radioBtn.IsChecked ? 1u : 0u;
                 bool rslt = true;
 
                 rslt = await Task.Run(() =>

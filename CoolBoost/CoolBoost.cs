@@ -102,7 +102,7 @@ namespace CoolBoost
                     try
                     {              
                         long input_auto = 0x00410009;
-                        int result_auto = await Task<int>.Run(() => {
+                        int result_auto = await Task.Run(() => {
                             IPCMethods.SendCommandByNamedPipe(client_stream, 20, input_auto);
                             client_stream.WaitForPipeDrain();
                             byte[] bytes = new byte[9];
@@ -130,9 +130,8 @@ namespace CoolBoost
                         
                 }
 
-                long input = 0;
-                input = ((UInt32)0x07) | (((UInt32)(_radioBtn.IsChecked ? 1 : 0)) << 16);
-                int result = await Task<int>.Run(() => {
+                long input = 0x07 | ((_radioBtn.IsChecked ? 1 : 0) << 16);
+                int result = await Task.Run(() => {
                     IPCMethods.SendCommandByNamedPipe(client_stream, 13, input);
                     client_stream.WaitForPipeDrain();
                     byte[] bytes = new byte[9];
@@ -245,16 +244,14 @@ namespace CoolBoost
             {
                 _host.HideErrInfoUI(_pluginID);
                 _host.StartLoadingAnimation(_pluginID);
-                long RadioOffset;
-                if ((TsDotNetLib.Registry.CheckLM(QUICKACCESS_REG_PATH, REG_VALU_PLATFORM, (uint)PLATFORM.Notebook) == 1) == false&&TsDotNetLib.Registry.CheckLM(QUICKACCESS_REG_PATH, COOLBOOST_REG_VALUE, 0) == 1)
+                if (TsDotNetLib.Registry.CheckLM(QUICKACCESS_REG_PATH, REG_VALU_PLATFORM, (uint)PLATFORM.Notebook) != 1 && TsDotNetLib.Registry.CheckLM(QUICKACCESS_REG_PATH, COOLBOOST_REG_VALUE, 0) == 1)
                 {
                     using NamedPipeClientStream client_stream = new NamedPipeClientStream(".", "treadstone_qa_service", PipeDirection.InOut);
                     client_stream.Connect(3000);
 
-                    int input = 0;
-                    input = 519;
+                    int input = 519;
 
-                    long key_return = await Task<long>.Run(() => {
+                    long result = await Task.Run(() => {
                         IPCMethods.SendCommandByNamedPipe(client_stream, 14, input);
 
                         client_stream.WaitForPipeDrain();
@@ -264,10 +261,9 @@ namespace CoolBoost
                         return BitConverter.ToInt64(bytes, 5);
                     });
 
-                    RadioOffset = key_return;
-                    if ((RadioOffset & 0xFF) == 0x00)
+                    if ((result & 0xFF) == 0x00)
                     {
-                        _radioBtn.IsChecked = ((RadioOffset & 0xFF00) >> 8) == 1;
+                        _radioBtn.IsChecked = ((result & 0xFF00) >> 8) == 1;
                     }
                     else
                     {

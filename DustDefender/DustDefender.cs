@@ -247,8 +247,7 @@ namespace DustDefender
 
                 using NamedPipeClientStream client_stream = new NamedPipeClientStream(".", _host.AdminAgentPipeName, PipeDirection.InOut);
                 client_stream.Connect(3000);
-                int result = 0;
-                result = await Task.Run(() =>
+                int result = await Task.Run(() =>
                 {
                     IPCMethods.SendCommandByNamedPipe(client_stream, 8, 0, 0);
                     client_stream.WaitForPipeDrain();
@@ -367,8 +366,7 @@ namespace DustDefender
                     using NamedPipeClientStream client_stream = new NamedPipeClientStream(".", "treadstone_qa_service", PipeDirection.InOut);
                     client_stream.Connect(3000);
 
-                    int input = 0;
-                    input = 775;
+                    int input = 775;
                     Task<Int64> task = Task.Run(() =>
                     {
                         IPCMethods.SendCommandByNamedPipe(client_stream, 14, input);
@@ -377,10 +375,9 @@ namespace DustDefender
                         client_stream.Read(byte_client_buffer, 0, byte_client_buffer.Length);
                         return BitConverter.ToInt64(byte_client_buffer, 5); //index of 1st response byte in byte_client_buffer, size: header
                     });
-                    UInt64 res_p1 = 0;
                     Int64 POWER_res = await task;
 
-                    res_p1 = unchecked((UInt64)POWER_res);
+                    UInt64 res_p1 = unchecked((UInt64)POWER_res);
                     if ((res_p1 & 0xff) == 0) // 0 : no error; else : error
                     {
                         if(is_bios_larger_equal_2_62)

@@ -79,7 +79,7 @@ namespace NetworkSharing
                 information_border = new HostedNetworkInformation();
                 //Init the state of button
                 var state = CheckLM(_host.QuickAccessRegPath, "NetsharingState", 0x00000000);
-                _radioBtn.IsChecked = state == 1 ? true : false;
+                _radioBtn.IsChecked = state == 1;
                 _radioBtn.ToggleSwitchButtonChange += new RoutedEventHandler(radioBtn_RadioChanged);
                 _host.SetPluginControllerUI(_pluginID, _radioBtn);
                 _host.SetPluginCustomUI(_pluginID, information_border);
@@ -133,7 +133,7 @@ namespace NetworkSharing
                     byte[] get_radiostate = new byte[size_radiostate];
                     Array.Copy(buffer, 5 + size_success + 4, get_radiostate, 0, size_radiostate);
                     //0 : ON
-                    state = BitConverter.ToInt32(get_radiostate, 0) == 0 ? true : false;
+                    state = BitConverter.ToInt32(get_radiostate, 0) == 0;
                 }
                 client.Close();
             }
@@ -640,7 +640,7 @@ namespace NetworkSharing
                 if (wParam.ToInt64() == (Int64)TsDotNetLib.PInvoke.RadioType.WLAN)
                 {
                     Log.LogWrite(_host.Log, LogType.FileOnly, MethodBase.GetCurrentMethod().Name, "(" + nameof(UICMD_RADIO_STATUS_CHANGE) + ") RadioWLAN event");
-                    _isWifiAvailable = lParam.ToInt64() == 0 ? true : false;
+                    _isWifiAvailable = lParam.ToInt64() == 0;
                     if (!_isWifiAvailable)
                     {
                         InitHostedNetworkDevices();

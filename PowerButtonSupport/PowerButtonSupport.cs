@@ -92,7 +92,7 @@ namespace PowerButtonSupport
                 TsDotNetLib.Log.LogWrite(_host.Log, LogType.ERROR, MethodBase.GetCurrentMethod().Name, "An error occurred: " + ex.Message);
             }
 
-            return (int)0;
+            return 0;
         }
 
         /// <summary>
@@ -101,7 +101,7 @@ namespace PowerButtonSupport
         /// <returns></returns>
         public int Release()
         {
-            return (int)0;
+            return 0;
         }
 
         /// <summary>

@@ -58,8 +58,7 @@ namespace SilentMode
 
                 using NamedPipeClientStream client_stream = new NamedPipeClientStream(".", "treadstone_qa_service", PipeDirection.InOut);
                 client_stream.Connect(3000);
-                long input = 0;
-                input = (((_radioBtn.IsChecked) ? 2 : 0) << 16) | 7;
+                long input = ((_radioBtn.IsChecked ? 2 : 0) << 16) | 7;
                 var result = await Task.Run(() =>
                 {
 
@@ -155,9 +154,8 @@ namespace SilentMode
                 {
                     using NamedPipeClientStream client_stream = new NamedPipeClientStream(".", "treadstone_qa_service", PipeDirection.InOut);
                     client_stream.Connect(3000);
-                    int input = 0;
-                    input = 519;
-                    var recv = await Task.Run(() =>
+                    int input = 519;
+                    Int64 result = await Task.Run(() =>
                     {
                         IPCMethods.SendCommandByNamedPipe(client_stream, 14, input);
                         client_stream.WaitForPipeDrain();
@@ -165,12 +163,10 @@ namespace SilentMode
                         client_stream.Read(buffer, 0, buffer.Length);
                         return BitConverter.ToInt64(buffer, 5);
                     });
-                    Int64 result = 0;
-                    result = recv;
                     //0~7bit is error code
                     if ((result & 0xFF) == 0)
                     {
-                        _radioBtn.IsChecked = (((result >> 8) & 0xFF) == 2) ? true : false; // [8bit-15bit]
+                        _radioBtn.IsChecked = ((result >> 8) & 0xFF) == 2; // [8bit-15bit]
                     }
                     else
                     {

@@ -666,7 +666,7 @@ namespace SolneRen
                 {
                     foreach (string szClass in alLocalHWCLASS)
                     {
-                        string sTmp = (string)(szClass+ @"\" + _HwId.Substring(1));
+                        string sTmp = szClass+ @"\" + _HwId.Substring(1);
                         foreach (string szKey in alLocalHWID)
                         {
                             if (szKey.ToUpper(Common.stCultureInfo_enUS).Contains(sTmp.ToUpper(Common.stCultureInfo_enUS)))
@@ -948,8 +948,7 @@ namespace SolneRen
         }
         private void GetLocalUninstall64()
         {
-            RegistryKey mKey = null;
-            mKey = Registry.LocalMachine.OpenSubKey(Config.UNINSTALL64);
+            RegistryKey mKey = Registry.LocalMachine.OpenSubKey(Config.UNINSTALL64);
             if (mKey == null)
             {
                 return;
@@ -1299,18 +1298,12 @@ namespace SolneRen
         {
             try
             {
-                string[] saServer00;
-                saServer00 = new string[] { "0", "re.gtm.vendor.example" };
-                string[] saServer01;
-                saServer01 = new string[] { "1", "wstw.gtm.vendor.example" };
-                string[] saServer02;
-                saServer02 = new string[] { "2", "wsemea.gtm.vendor.example" };
-                string[] saServer03;
-                saServer03 = new string[] { "3", "wspa.gtm.vendor.example" };
-                string[] saServer04;
-                saServer04 = new string[] { "4", "wscn.gtm.vendor.example" };
-                string[] saServer99;
-                saServer99 = new string[] { "99", "global-download.vendor.example" };
+                string[] saServer00 = new string[] { "0", "re.gtm.vendor.example" };
+                string[] saServer01 = new string[] { "1", "wstw.gtm.vendor.example" };
+                string[] saServer02 = new string[] { "2", "wsemea.gtm.vendor.example" };
+                string[] saServer03 = new string[] { "3", "wspa.gtm.vendor.example" };
+                string[] saServer04 = new string[] { "4", "wscn.gtm.vendor.example" };
+                string[] saServer99 = new string[] { "99", "global-download.vendor.example" };
                 // Adding For UAT Server ,so far only apply for Global use.
                 if (Config.AHKey != null && (Config.AHKey.GetValue(Config.UAT_VALUE) != null))
                 {

@@ -150,8 +150,7 @@ namespace SolneRen
                     success = GetTokenInformation(identity.Token, TOKEN_INFORMATION_CLASS.TokenGroup, IntPtr.Zero, dwLength, out dwLength);
 
                     IntPtr tg = Marshal.AllocHGlobal((int)dwLength);
-                    SID_IDENTIFIER_AUTHORITY authority;
-                    authority = new SID_IDENTIFIER_AUTHORITY();
+                    SID_IDENTIFIER_AUTHORITY authority = new SID_IDENTIFIER_AUTHORITY();
                     authority.value = new byte[6];
                     authority.value[5] = SECURITY_NT_AUTHORITY; // All administrators are a member of SECURITY_NT_AUTHORITY
 

@@ -121,8 +121,7 @@ namespace SwitchLock
                 int subcmd = rb.IsChecked ? 1 : 3;
                 bool isSuccess = await Task.Run(() =>
                 {
-                    Mutex mtx = null;
-                    if (!Mutex.TryOpenExisting("SwitchLock_sync_9MaLRy2G", out mtx))
+                    if (!Mutex.TryOpenExisting("SwitchLock_sync_9MaLRy2G", out Mutex mtx))
                     {
                         Log.LogWrite(_host.Log, LogType.Error, MethodInfo.GetCurrentMethod().Name, "Cannot open mutex.(ID:cRAod)");
                         return false;
@@ -275,8 +274,7 @@ namespace SwitchLock
             {
                 GetStateResult getStateResult = new GetStateResult();
 
-                Mutex mtx = null;
-                if (!Mutex.TryOpenExisting("SwitchLock_sync_9MaLRy2G", out mtx))
+                if (!Mutex.TryOpenExisting("SwitchLock_sync_9MaLRy2G", out Mutex mtx))
                 {
                     Log.LogWrite(_host.Log, LogType.Error, MethodInfo.GetCurrentMethod().Name, "Cannot open mutex.(ID:P10Zz)");
                     getStateResult.IsSuccess = false;

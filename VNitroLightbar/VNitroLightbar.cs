@@ -182,7 +182,7 @@ namespace VNitroLightbar
                     });
                     if (res.errcode == 0)
                     {
-                        _radioBtn.IsChecked = (res.state == 0) ? false : true;
+                        _radioBtn.IsChecked = res.state != 0;
                         _radioBtn.IsEnabled = true;
                         if (res.state != 0)
                         {

@@ -69,8 +69,7 @@ namespace WirelessControl
                     IPCMethods.SendCommandByNamedPipe(pipeClient, 1, (int)_radio_class, 0);
 
                     // Read response
-                    byte[] buff;
-                    buff = new byte[512];
+                    byte[] buff = new byte[512];
                     pipeClient.Read(buff, 0, buff.Length);
 
                     // Check success or not
@@ -174,8 +173,7 @@ namespace WirelessControl
                                            IPCMethods.SendCommandByNamedPipe(pipeClient, 1, (int)_radio_class, 1, state ? 0 : 1);
 
                                            // Read response
-                                           byte[] buff;
-                                           buff = new byte[512];
+                                           byte[] buff = new byte[512];
                                            pipeClient.Read(buff, 0, buff.Length);
 
                                            // Check success or not
