@@ -19,7 +19,7 @@ namespace CoolBoost
         // The key stores COOLBOOST mapping, as HKLM
         protected const string QUICKACCESS_REG_PATH = @"SOFTWARE\OEM\Quick Access";
         protected const string COOLBOOST_REG_VALUE = "CoolBoost";
-        private const string REG_VALU_PLATFORM = "Platform";
+        private const string REG_VALUE_PLATFORM = "Platform";
 
         private IQuickAccess _host = null;
         private int _pluginID = 0;
@@ -244,7 +244,7 @@ namespace CoolBoost
             {
                 _host.HideErrInfoUI(_pluginID);
                 _host.StartLoadingAnimation(_pluginID);
-                if (TsDotNetLib.Registry.CheckLM(QUICKACCESS_REG_PATH, REG_VALU_PLATFORM, (uint)PLATFORM.Notebook) != 1 && TsDotNetLib.Registry.CheckLM(QUICKACCESS_REG_PATH, COOLBOOST_REG_VALUE, 0) == 1)
+                if (TsDotNetLib.Registry.CheckLM(QUICKACCESS_REG_PATH, REG_VALUE_PLATFORM, (uint)PLATFORM.Notebook) != 1 && TsDotNetLib.Registry.CheckLM(QUICKACCESS_REG_PATH, COOLBOOST_REG_VALUE, 0) == 1)
                 {
                     using NamedPipeClientStream client_stream = new NamedPipeClientStream(".", "treadstone_qa_service", PipeDirection.InOut);
                     client_stream.Connect(3000);

@@ -21,7 +21,7 @@ namespace DustDefender
         #region global variable
         protected const string QUICKACCESS_REG_PATH = "SOFTWARE\\OEM\\Quick Access";
         protected const String DUSTDEFENDER_REG_VALUE = "DustDefender";
-        private const String REG_VALU_PLATFORM = "Platform";
+        private const String REG_VALUE_PLATFORM = "Platform";
         private const string REG_VALUE_BIOS_VERSION = "BIOS_Version";
         private IQuickAccess _host;
         private int _pluginID;
@@ -360,7 +360,7 @@ namespace DustDefender
         {
             try
             {
-                if ((Registry.CheckLM(QUICKACCESS_REG_PATH, REG_VALU_PLATFORM, 0) != (int)PLATFORM.Desktop) &&
+                if ((Registry.CheckLM(QUICKACCESS_REG_PATH, REG_VALUE_PLATFORM, 0) != (int)PLATFORM.Desktop) &&
                     (Registry.CheckLM(QUICKACCESS_REG_PATH, DUSTDEFENDER_REG_VALUE, 0) == 1))
                 {
                     using NamedPipeClientStream client_stream = new NamedPipeClientStream(".", "treadstone_qa_service", PipeDirection.InOut);

@@ -18,11 +18,11 @@ namespace LumiFlex
         {
             _host = host;
             _pluginID = pluginID;
-            int sunlightState = Registry.CheckLM(_host.QuickAccessRegPath, "SunlightReadingEnabled", 0x0);
+            int sunlightState = Registry.CheckLM(_host.QuickAccessRegPath, "SunlightReadingEnabled", 0);
             _radioBtn = _host.CreateQaStyleRadioButton();
-            if (sunlightState < 0x2)
+            if (sunlightState < 2)
             {
-                _radioBtn.IsChecked = (sunlightState == 0x1);
+                _radioBtn.IsChecked = (sunlightState == 1);
             }
             _radioBtn.RadioChanged += new RoutedEventHandler(radioBtn_RadioChanged);
             _host.SetPluginControllerUI(_pluginID, _radioBtn);
@@ -36,10 +36,10 @@ namespace LumiFlex
         {
             if (msg == 0x8002)
             {
-                int sunlightState = Registry.CheckLM(_host.QuickAccessRegPath, "SunlightReadingEnabled", 0x0);
-                if (sunlightState < 0x2)
+                int sunlightState = Registry.CheckLM(_host.QuickAccessRegPath, "SunlightReadingEnabled", 0);
+                if (sunlightState < 2)
                 {
-                    _radioBtn.IsChecked = (sunlightState == 0x1);
+                    _radioBtn.IsChecked = (sunlightState == 1);
                     return;
                 }
             }
@@ -53,7 +53,7 @@ namespace LumiFlex
                 _host.SendTrackEvent(status, "FunctionControl", "LumiFlex");
                 _host.HideErrInfoUI(_pluginID);
                 _host.StartLoadingAnimation(_pluginID);
-                int state = radioBtn.IsChecked ? 0x1 : 0x0;
+                int state = radioBtn.IsChecked ? 1 : 0;
                 bool rslt = false;
                 rslt = await Task.Run<bool>(() =>
                 {
@@ -61,7 +61,7 @@ namespace LumiFlex
                     {
                         if (state == 0)
                         {
-                            rslt = IPCMethods.SendCommandByWindowMessage("SUNLIGHTREADING", "Quick Access Sunlight Reading", 0x10, 0x0, 0);
+                            rslt = IPCMethods.SendCommandByWindowMessage("SUNLIGHTREADING", "Quick Access Sunlight Reading", 0x10, 0, 0);
                         }
                         else
                         {
@@ -74,7 +74,7 @@ namespace LumiFlex
                         Registry.SetValueLM(_host.QuickAccessRegPath, "SunlightReadingEnabled", Convert.ToUInt32(state));
                     }
                     catch { }
-                    Thread.Sleep(0x64);
+                    Thread.Sleep(100);
                     return rslt;
                 });
                 if (!rslt)

@@ -13,7 +13,7 @@ namespace SilentMode
     {
         protected const string QUICKACCESS_REG_PATH = @"SOFTWARE\OEM\Quick Access";
         protected const string SILENTMODE_REG_VALUE = "SilentMode";
-        const string REG_VALU_PLATFORM = "Platform";
+        const string REG_VALUE_PLATFORM = "Platform";
 
 
         IQuickAccess _host;
@@ -149,7 +149,7 @@ namespace SilentMode
                 _host.HideErrInfoUI(_pluginID); // Clear error message 
                 _host.StartLoadingAnimation(_pluginID);
 
-                if (Registry.CheckLM(QUICKACCESS_REG_PATH, REG_VALU_PLATFORM, (UInt32)PLATFORM.Notebook) != 1
+                if (Registry.CheckLM(QUICKACCESS_REG_PATH, REG_VALUE_PLATFORM, (UInt32)PLATFORM.Notebook) != 1
                     && Registry.CheckLM(QUICKACCESS_REG_PATH, SILENTMODE_REG_VALUE, 0) == 1)
                 {
                     using NamedPipeClientStream client_stream = new NamedPipeClientStream(".", "treadstone_qa_service", PipeDirection.InOut);
